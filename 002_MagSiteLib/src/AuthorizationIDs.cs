@@ -1,0 +1,8 @@
+namespace MagSiteLib
+{
+	public class AuthorizationIDs
+	{
+		public const string DefaultMasterID = "Administrator";
+	}
+
+}
