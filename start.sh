@@ -1,0 +1,31 @@
+#!/bin/bash
+# Builds the site, then serves it on 127.0.0.1:PORT with DATA as its data root until Ctrl-C:
+#   ./start.sh [PORT] [DATA]        (defaults: 8080 and ./data)
+# Starts mono-fastcgi-server4 for the web root, nginx in front of it, and the mail receiver.
+set -e
+cd "$(dirname "$0")"
+top=$(pwd)
+port=${1:-8080}
+data=$(realpath -m "${2:-data}")
+web=$top/001_MagSite/web
+dotnet build 001_MagSite/MagSite.csproj -nologo -v q
+mkdir -p "$data"
+cat > "$web/local.config" <<EOF
+<appSettings>
+  <add key="dataRoot" value="$data" />
+</appSettings>
+EOF
+run=$(mktemp -d); chmod 755 "$run"
+pids=()
+cleanup() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; rm -rf "$run"; }
+trap cleanup EXIT
+trap 'exit 0' INT TERM
+# mail receiver, for every address, into a maildir under the data root
+/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox "$data/maildir" & pids+=($!)
+MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$web" /socket=unix /filename="$run/fcgi.sock" /printlog=False & pids+=($!)
+for i in $(seq 1 100); do [ -S "$run/fcgi.sock" ] && break; sleep 0.2; done
+chmod 666 "$run/fcgi.sock"
+sed -e "s|@RUN@|$run|g" -e "s|@PORT@|$port|g" -e "s|@WEBROOT@|$web|g" -e "s|@DATA@|$data|g" nginx/nginx.conf > "$run/nginx.conf"
+nginx -c "$run/nginx.conf" -g 'daemon off;' & pids+=($!)
+echo "MagSite: http://127.0.0.1:$port/default.modf (data root $data)"
+wait -n
