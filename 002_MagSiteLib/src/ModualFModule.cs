@@ -354,7 +354,7 @@ namespace MagSiteLib {
           filesCopy[t] = (Item.AttachedFile)item.AttachedFiles[t].Clone();
         }
 
-        IAttachedFileInformations attachedFileInformations = new MagAttachedFileInformations(item.ItemID, filesCopy);
+        MagAttachedFileInformations attachedFileInformations = new MagAttachedFileInformations(item.ItemID, filesCopy);
 
         // bbcodeとショートカット入力
         MagML magml = new MagML();
@@ -612,7 +612,7 @@ namespace MagSiteLib {
 
       foreach(string categoryName in categoryNames) {
         Category category = CategoryManager.OnlyOneCache.GetCategory(categoryName);
-        string[] categoryItemStrings = category.GetCategoryItems();
+        string[] categoryItemStrings = category.GetCategoryItems().Cast<string>().ToArray();
         foreach(string itemString in categoryItemStrings) {
           // Skips IDs starting with "000", the referring item itself, and duplicates, since a
           // candidate may come from several categories. The final list is sorted by ID string.

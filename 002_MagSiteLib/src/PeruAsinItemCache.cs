@@ -57,6 +57,13 @@ namespace MagSiteLib {
 		}
 
 		/// <summary>
+		/// キャッシュを空にする。次の取得で取り直す。
+		/// </summary>
+		public void ClearCache() {
+			cache.Clear();
+		}
+
+		/// <summary>
 		/// コンストラクタ
 		/// </summary>
 		public PeruAsinItemCache(GetPeruAsinDocument getPeruAsinDocument) {
