@@ -38,8 +38,8 @@ namespace MagSiteLib
             bool popAuthFlag = (!isDisable(popServerHostName) && popPort != 0 && !isDisable(popUserId) && !isDisable(popUserPassword));
 
             var message = new MimeMessage();
-            message.From.Add(new MailboxAddress(sendfrom));
-            message.To.Add(new MailboxAddress(sendto));
+            message.From.Add(MailboxAddress.Parse(sendfrom));
+            message.To.Add(MailboxAddress.Parse(sendto));
             message.Subject = subject;
 
             List<Stream> streams = new List<Stream>();
@@ -67,7 +67,7 @@ namespace MagSiteLib
                         streams.Add(stream);
 
                         var attachment = new MimePart {
-                            ContentObject = new ContentObject(stream, ContentEncoding.Default),
+                            Content = new MimeContent(stream, ContentEncoding.Default),
                             ContentDisposition = new ContentDisposition(ContentDisposition.Attachment),
                             ContentTransferEncoding = ContentEncoding.Base64,
                             FileName = Path.GetFileName(fileName)

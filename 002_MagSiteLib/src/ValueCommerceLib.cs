@@ -8,6 +8,7 @@ using System;
 using System.Net;
 using System.Xml;
 using System.Web;
+using System.Configuration;
 
 namespace MagSiteLib
 {
@@ -50,7 +51,7 @@ namespace MagSiteLib
         {
             try
             {
-                string uri = string.Format("http://webservice.valuecommerce.ne.jp/productdb/search?token={0}&keyword={1}&page={2}&category={3}&ec_code={4}&product_id={5}&format=RSS", associateId ?? "",
+                string uri = string.Format((ConfigurationManager.AppSettings["valueCommerceBaseAddress"] ?? "http://webservice.valuecommerce.ne.jp/") + "productdb/search?token={0}&keyword={1}&page={2}&category={3}&ec_code={4}&product_id={5}&format=RSS", associateId ?? "",
                       HttpUtility.UrlEncode(keywords ?? "", Encoding.UTF8),
                       page == null ? "" : page.ToString(),
                       category ?? "",
