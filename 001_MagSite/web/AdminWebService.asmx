@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="MagSite2.AdminWebService" %>
