@@ -22,6 +22,11 @@ trap cleanup EXIT
 trap 'exit 0' INT TERM
 # mail receiver, for every address, into a maildir under the data root
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox "$data/maildir" & pids+=($!)
+# stand-ins for openBD and ValueCommerce, on the ports that Web.config names
+for stub in openbd:openBDBaseAddress valuecommerce:valueCommerceBaseAddress; do
+  stubport=$(grep "\"${stub#*:}\"" "$web/Web.config" | sed -E 's|.*127\.0\.0\.1:([0-9]+)/.*|\1|')
+  /usr/bin/python3 "stubs/${stub%%:*}/server.py" "$stubport" & pids+=($!)
+done
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$web" /socket=unix /filename="$run/fcgi.sock" /printlog=False & pids+=($!)
 for i in $(seq 1 100); do [ -S "$run/fcgi.sock" ] && break; sleep 0.2; done
 chmod 666 "$run/fcgi.sock"
