@@ -22,6 +22,7 @@ namespace MagSiteLib
 			ArrayList line = new ArrayList();
 			Stack open = new Stack();
 			int lineNumber = 1;
+			int lineStart = 1;
 			while (true)
 			{
 				MagToken token = tokenizer.GetNextToken();
@@ -54,9 +55,10 @@ namespace MagSiteLib
 					case EMagTokenType.EOF:
 						while (open.Count > 0) closeMarkup(open, line);
 						if (token.Type == EMagTokenType.Newline || line.Count > 0)
-							lines.Add(new MagNode(EMagNodeType.Line, line, lineNumber.ToString()));
+							lines.Add(new MagNode(EMagNodeType.Line, line, lineStart.ToString()));
 						line = new ArrayList();
 						lineNumber++;
+						lineStart = lineNumber;
 						break;
 				}
 				if (token.Type == EMagTokenType.EOF) break;

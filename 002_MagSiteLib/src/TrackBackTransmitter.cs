@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Specialized;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Xml;
@@ -16,24 +16,14 @@ namespace MagSiteLib
 
 		public TrackBackTransmitter(string contentUrl, string pingUrl, string title, string excerpt, string blogName)
 		{
-			NameValueCollection form = new NameValueCollection();
-			form["title"] = title;
-			form["excerpt"] = excerpt;
-			form["url"] = contentUrl;
-			form["blog_name"] = blogName;
+			string body = "title=" + Uri.EscapeDataString(title) + "&excerpt=" + Uri.EscapeDataString(excerpt)
+				+ "&url=" + Uri.EscapeDataString(contentUrl) + "&blog_name=" + Uri.EscapeDataString(blogName);
 			using (WebClient wc = new WebClient())
 			{
-				wc.Encoding = Encoding.UTF8;
 				wc.Headers.Add("user-agent", "MagSite2 Version 0.31 (Alpha-Test)");
 				wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded; charset=utf-8");
-				StringBuilder body = new StringBuilder();
-				foreach (string key in form.AllKeys)
-				{
-					if (body.Length > 0) body.Append('&');
-					body.Append(key).Append('=').Append(Uri.EscapeDataString(form[key] ?? ""));
-				}
 				XmlDocument response = new XmlDocument();
-				response.LoadXml(wc.UploadString(pingUrl, "POST", body.ToString()));
+				response.Load(new MemoryStream(wc.UploadData(pingUrl, "POST", Encoding.UTF8.GetBytes(body))));
 				XmlNode error = response.SelectSingleNode("/response/error");
 				XmlNode message = response.SelectSingleNode("/response/message");
 				Succeeded = error != null && error.InnerText.Trim() == "0";

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web;
 using Xunit;
 
 namespace MagSite.Tests
@@ -21,6 +24,9 @@ namespace MagSite.Tests
 		public readonly string BaseUrl;
 		private readonly Process process;
 		private readonly StringBuilder log = new StringBuilder();
+		private readonly CookieContainer cookies = new CookieContainer();
+		public const string Master = "Administrator", MasterPassword = "admin-pass";
+		public const string Writer = "writer1", WriterPassword = "writer-pass";
 
 		public SiteFixture()
 		{
@@ -40,7 +46,7 @@ namespace MagSite.Tests
 			listener.Stop();
 			BaseUrl = "http://127.0.0.1:" + port + "/";
 
-			ProcessStartInfo info = new ProcessStartInfo("setsid", Path.Combine(Top, "start.sh") + " " + port + " " + DataRoot);
+			ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Top, "start.sh"), port + " " + DataRoot);
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;
 			info.RedirectStandardError = true;
@@ -77,6 +83,7 @@ namespace MagSite.Tests
 			HttpWebRequest req = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : BaseUrl + path);
 			req.Method = method;
 			req.AllowAutoRedirect = false;
+			req.CookieContainer = cookies;
 			req.Timeout = 120000;
 			if (referer != null) req.Referer = referer;
 			if (user != null) {
@@ -99,10 +106,89 @@ namespace MagSite.Tests
 			}
 		}
 
+		public Response GetAsMaster(string path)
+		{
+			return Get(path, Master, MasterPassword);
+		}
+
+		/// <summary>
+		/// Posts a WebForms page back as a browser would: its own fields, the changes, the button.
+		/// A file, when given, goes as multipart/form-data under fileField.
+		/// </summary>
+		public Response PostBack(string path, Response page, IDictionary<string, string> changes, string button,
+			string user = Master, string password = MasterPassword, string fileField = null, string fileName = null, byte[] fileData = null)
+		{
+			Dictionary<string, string> fields = new Dictionary<string, string>();
+			foreach (Match m in Regex.Matches(page.Body, "<input([^>]*)>")) {
+				string a = m.Groups[1].Value;
+				string type = attr(a, "type"), name = attr(a, "name");
+				if (name == null || type == "submit" || type == "file" || (type == "checkbox" && !a.Contains("checked"))) continue;
+				fields[name] = HttpUtility.HtmlDecode(attr(a, "value") ?? "");
+			}
+			foreach (Match m in Regex.Matches(page.Body, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline)) {
+				fields[m.Groups[1].Value] = HttpUtility.HtmlDecode(m.Groups[2].Value).TrimStart('\r', '\n');
+			}
+			foreach (Match m in Regex.Matches(page.Body, "<select[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</select>", RegexOptions.Singleline)) {
+				Match o = Regex.Match(m.Groups[2].Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+				if (!o.Success) o = Regex.Match(m.Groups[2].Value, "<option[^>]*value=\"([^\"]*)\"");
+				if (o.Success) fields[m.Groups[1].Value] = HttpUtility.HtmlDecode(o.Groups[1].Value);
+			}
+			foreach (KeyValuePair<string, string> c in changes) fields[c.Key] = c.Value;
+			if (button != null) fields[button] = button;
+			if (fileField == null) {
+				StringBuilder sb = new StringBuilder();
+				foreach (KeyValuePair<string, string> f in fields) {
+					sb.Append(sb.Length > 0 ? "&" : "").Append(HttpUtility.UrlEncode(f.Key)).Append('=').Append(HttpUtility.UrlEncode(f.Value));
+				}
+				return Send("POST", path, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(sb.ToString()), user, password);
+			}
+			string boundary = "----magsitetest" + Guid.NewGuid().ToString("N");
+			MemoryStream body = new MemoryStream();
+			Action<string> write = t => { byte[] b = Encoding.UTF8.GetBytes(t); body.Write(b, 0, b.Length); };
+			foreach (KeyValuePair<string, string> f in fields) {
+				write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + f.Key + "\"\r\n\r\n" + f.Value + "\r\n");
+			}
+			write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + fileField + "\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+			body.Write(fileData, 0, fileData.Length);
+			write("\r\n--" + boundary + "--\r\n");
+			return Send("POST", path, "multipart/form-data; boundary=" + boundary, body.ToArray(), user, password);
+		}
+
+		private static string attr(string attributes, string name)
+		{
+			Match m = Regex.Match(attributes, "\\b" + name + "=\"([^\"]*)\"");
+			return m.Success ? m.Groups[1].Value : null;
+		}
+
+		/// <summary>
+		/// Opens a new draft through AdminWrite.aspx (query names the keyword) and returns its URL.
+		/// </summary>
+		public string NewDraft(string query = "")
+		{
+			Response r = GetAsMaster("AdminWrite.aspx" + query);
+			Assert.Equal(302, r.Status);
+			return r.Headers["Location"].TrimStart('/');
+		}
+
+		/// <summary>
+		/// Writes and publishes an article dated date; returns its ID.
+		/// </summary>
+		public string Publish(string title, string body, DateTime date, string query = "", string bodyType = "PlaneText")
+		{
+			string draft = NewDraft(query);
+			Response r = PostBack(draft, GetAsMaster(draft), new Dictionary<string, string> {
+				{ "TextBoxTitle", title }, { "TextBoxBody", body }, { "DropDownListBodyType", bodyType },
+				{ "TextBoxYear", date.Year.ToString() }, { "TextBoxMonth", date.Month.ToString() }, { "TextBoxDay", date.Day.ToString() },
+				{ "TextBoxHour", date.Hour.ToString() }, { "TextBoxMinute", date.Minute.ToString() }, { "TextBoxSecond", date.Second.ToString() },
+			}, "ButtonWrite");
+			Assert.True(r.Status == 302, r.Body);
+			return date.ToString("yyyyMMddHHmmss");
+		}
+
 		public void Dispose()
 		{
 			if (!process.HasExited) {
-				Process.Start("kill", "-TERM -" + process.Id).WaitForExit();
+				Process.Start("kill", "-TERM " + process.Id).WaitForExit();
 				process.WaitForExit(30000);
 			}
 			foreach (string f in Directory.GetFiles(WebRoot, "test-*.modf")) File.Delete(f);
