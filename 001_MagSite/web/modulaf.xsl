@@ -123,10 +123,10 @@
   <!-- attached files of an article -->
   <xsl:template match="it:pictureFileMenu">
     <div class="picture">
-      <a href="Pic.aspx?id={../it:contentID}&amp;n={@fileNumber}"><img src="{it:thumbNailUri}" alt="{it:description}" /></a>
+      <a href="Pic.aspx?id={ancestor::it:module/it:contentID}&amp;n={@fileNumber}"><img src="{it:thumbNailUri}" alt="{it:description}" /></a>
       <xsl:value-of select="it:description" />
       <xsl:for-each select="it:sizes/it:size">
-        <xsl:text> </xsl:text><a href="Pic.aspx?id={../../../it:contentID}&amp;n={../../@fileNumber}&amp;w={@width}"><xsl:value-of select="@width" />x<xsl:value-of select="@height" /></a>
+        <xsl:text> </xsl:text><a href="Pic.aspx?id={ancestor::it:module/it:contentID}&amp;n={../../@fileNumber}&amp;w={@width}"><xsl:value-of select="@width" />x<xsl:value-of select="@height" /></a>
       </xsl:for-each>
     </div>
   </xsl:template>

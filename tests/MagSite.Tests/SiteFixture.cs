@@ -78,7 +78,7 @@ namespace MagSite.Tests
 			return Send("GET", path, null, null, user, password);
 		}
 
-		public Response Send(string method, string path, string contentType, byte[] body, string user = null, string password = null, string referer = null)
+		public Response Send(string method, string path, string contentType, byte[] body, string user = null, string password = null, string referer = null, string soapAction = null)
 		{
 			HttpWebRequest req = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : BaseUrl + path);
 			req.Method = method;
@@ -86,6 +86,7 @@ namespace MagSite.Tests
 			req.CookieContainer = cookies;
 			req.Timeout = 120000;
 			if (referer != null) req.Referer = referer;
+			if (soapAction != null) req.Headers["SOAPAction"] = soapAction;
 			if (user != null) {
 				req.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
 			}
@@ -116,7 +117,7 @@ namespace MagSite.Tests
 		/// A file, when given, goes as multipart/form-data under fileField.
 		/// </summary>
 		public Response PostBack(string path, Response page, IDictionary<string, string> changes, string button,
-			string user = Master, string password = MasterPassword, string fileField = null, string fileName = null, byte[] fileData = null)
+			string user = Master, string password = MasterPassword, string fileField = null, string fileName = null, byte[] fileData = null, string referer = null)
 		{
 			Dictionary<string, string> fields = new Dictionary<string, string>();
 			foreach (Match m in Regex.Matches(page.Body, "<input([^>]*)>")) {
@@ -140,7 +141,7 @@ namespace MagSite.Tests
 				foreach (KeyValuePair<string, string> f in fields) {
 					sb.Append(sb.Length > 0 ? "&" : "").Append(HttpUtility.UrlEncode(f.Key)).Append('=').Append(HttpUtility.UrlEncode(f.Value));
 				}
-				return Send("POST", path, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(sb.ToString()), user, password);
+				return Send("POST", path, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(sb.ToString()), user, password, referer);
 			}
 			string boundary = "----magsitetest" + Guid.NewGuid().ToString("N");
 			MemoryStream body = new MemoryStream();

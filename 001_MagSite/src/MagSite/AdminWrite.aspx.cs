@@ -457,12 +457,12 @@ namespace MagSite
 					item.RenderedBody = mag.RenderedBody;
 					item.RenderedDate = DateTime.Now;
 					item.RendererName = "MagML Renderer 0.01 (MagSite1 0.31)";
-					item.SetCategoryNames(WriteLib.CreateCategoryFullList(item, mag.Categories));
 					item.ChileEmbeddedIDs.Clear();
 					item.ChileRepresentISs.Clear();
 
 					foreach (string s in mag.EmbeddedAsins) item.ChileEmbeddedIDs.Add(MagSiteLib.Isbn.ConvertTo10(s));
 					foreach (string s in mag.RepresentAsins) item.ChileRepresentISs.Add(MagSiteLib.Isbn.ConvertTo10(s));
+					item.SetCategoryNames(WriteLib.CreateCategoryFullList(item, mag.Categories));
 
 					updateAdditionalTitle(item);
 				}
@@ -472,9 +472,9 @@ namespace MagSite
 					item.RenderedBody = "";
 					item.RenderedDate = DateTime.MinValue;
 					item.RendererName = "";
-					item.SetCategoryNames(WriteLib.CreateCategoryFullList(item, new ArrayList()));
 					item.ChileEmbeddedIDs.Clear();
 					item.ChileRepresentISs.Clear();
+					item.SetCategoryNames(WriteLib.CreateCategoryFullList(item, new ArrayList()));
 				}
 				textboxWaitingTrackBacksIntoItem(item);
 				item.Update();

@@ -50,7 +50,7 @@ namespace MagSite2
 
             MagSiteLib.BookInfo bookInfo = new MagSiteLib.BookInfo(TextBoxAsin.Text.Trim(), TextBoxComment.Text.Trim());
             bookInfo.Save(root, DateTime.Now);
-            Response.Redirect("admin.aspx?s=" + MagSiteLib.SectionDefManager.GetSectionDef(root).ShortKeyword);
+            Response.Redirect("Admin.aspx?s=" + MagSiteLib.SectionDefManager.GetSectionDef(root).ShortKeyword);
         }
     }
 }

@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Web;
+using Xunit;
+
+namespace MagSite.Tests
+{
+	[Collection("site")]
+	public class AdminPagesTests
+	{
+		private readonly SiteFixture site;
+		public AdminPagesTests(SiteFixture site) { this.site = site; }
+
+		[Fact]
+		public void AdminRefusesStrangersAndListsTheKeywordForTheMaster()
+		{
+			Assert.Equal(401, site.Get("Admin.aspx").Status);
+			Assert.Equal(500, site.Get("Admin.aspx", SiteFixture.Writer, SiteFixture.WriterPassword).Status);
+
+			string draft = site.NewDraft();
+			string id = site.Publish("管理一覧の記事", "本文", new DateTime(2024, 1, 2, 3, 4, 5));
+			var child = site.GetAsMaster("AdminFn.aspx?fn=addkw&kw=%25E2%2596%25B2&new=" + HttpUtility.UrlEncode("一覧の子") + "&sk=listchild");
+			Assert.Contains("を追加しました。", child.Body);
+
+			var admin = site.GetAsMaster("Admin.aspx");
+			Assert.Equal(200, admin.Status);
+			Assert.Contains(draft.Substring(draft.IndexOf("id=")), admin.Body);
+			Assert.Contains("Content.modf?id=" + id, admin.Body);
+			Assert.Contains("一覧の子", admin.Body);
+		}
+
+		[Fact]
+		public void EditDefSavesASettingThatTheCoverShows()
+		{
+			var def = site.GetAsMaster("AdminEditDef.aspx");
+			var saved = site.PostBack("AdminEditDef.aspx", def, new Dictionary<string, string> { { "TextBoxTitle", "新しいサイト名" } }, "ButtonSubmit");
+			Assert.Equal(302, saved.Status);
+			Assert.Contains("AdminFn.aspx?msg=", saved.Headers["Location"]);
+			Assert.Contains("<a href=\"default.modf\">新しいサイト名</a>", site.Get("default.modf").Body);
+		}
+
+		[Fact]
+		public void WriteDraftPreviewRefuseErrorsAttachAndEditAPublishedArticle()
+		{
+			string draft = site.NewDraft();
+			Assert.Contains("AdminWrite.aspx?id=0001", draft);
+			var page = site.GetAsMaster(draft);
+			var preview = site.PostBack(draft, page, new Dictionary<string, string> {
+				{ "TextBoxTitle", "MagMLの記事" }, { "TextBoxBody", "$$ref 20240101123456 参照先" }, { "DropDownListBodyType", "MagML" } }, "ButtonPreview");
+			Assert.Contains("<a href=\"Content.modf?id=20240101123456\">参照先</a>", preview.Body);
+
+			var refused = site.PostBack(draft, preview, new Dictionary<string, string> { { "TextBoxBody", "$$unknown markup" } }, "ButtonWrite");
+			Assert.Equal(200, refused.Status);
+			Assert.Contains("MagMLの記述エラーが検出されました。", refused.Body);
+
+			var uploaded = site.PostBack(draft, refused, new Dictionary<string, string> { { "TextBoxFileTitle", "メモ" } }, "ButtonSendFile",
+				fileField: "FileUpload", fileName: "memo.txt", fileData: Encoding.UTF8.GetBytes("memo"));
+			Assert.Contains("1: メモ (memo.txt)", uploaded.Body);
+			string draftId = draft.Substring(draft.IndexOf("id=") + 3);
+			string stored = Path.Combine(site.DataRoot, "attach", draftId, "memo.txt");
+			Assert.True(File.Exists(stored));
+			var deleted = site.PostBack(draft, uploaded, new Dictionary<string, string> { { "ListBoxFiles", "1: メモ (memo.txt)" } }, "ButtonFileDelete");
+			Assert.DoesNotContain("<option value=\"1: メモ (memo.txt)\">", deleted.Body);
+			Assert.False(File.Exists(stored));
+
+			var published = site.PostBack(draft, deleted, new Dictionary<string, string> {
+				{ "TextBoxBody", "公開する本文" }, { "TextBoxYear", "2024" }, { "TextBoxMonth", "2" }, { "TextBoxDay", "3" },
+				{ "TextBoxHour", "4" }, { "TextBoxMinute", "5" }, { "TextBoxSecond", "6" } }, "ButtonWrite");
+			Assert.Equal(302, published.Status);
+
+			var edit = site.GetAsMaster("AdminWrite.aspx?id=20240203040506");
+			Assert.Equal(302, edit.Status);
+			string copy = edit.Headers["Location"].TrimStart('/');
+			Assert.Contains("id=70240203040506", copy);
+			var replaced = site.PostBack(copy, site.GetAsMaster(copy), new Dictionary<string, string> { { "TextBoxTitle", "直した記事" } }, "ButtonWrite");
+			Assert.Equal(302, replaced.Status);
+			var content = site.Get("Content.modf?id=20240203040506");
+			Assert.Contains("直した記事", content.Body);
+			Assert.Contains("公開する本文", content.Body);
+		}
+
+		[Fact]
+		public void AddBookShowsTheAmazonErrorAndRefusesAnUnconfirmedBook()
+		{
+			var page = site.GetAsMaster("AdminAddBook.aspx");
+			var confirmed = site.PostBack("AdminAddBook.aspx", page, new Dictionary<string, string> { { "TextBoxAsin", "4101010013" } }, "ButtonConfirm");
+			Assert.Contains("Amazon.co.jpよりの情報の取得に失敗しました (4101010013)", HttpUtility.HtmlDecode(confirmed.Body));
+			var added = site.PostBack("AdminAddBook.aspx", confirmed, new Dictionary<string, string> { { "TextBoxComment", "c" } }, "ButtonAdd");
+			Assert.Contains("まだアイテムが確認されていません。", added.Body);
+		}
+
+		[Fact]
+		public void RemoveBookOffersTheYearsAndListsThatYear()
+		{
+			var page = site.GetAsMaster("AdminRemoveBook.aspx");
+			Assert.Contains("<option selected=\"selected\" value=\"" + DateTime.Now.Year + "\">", page.Body);
+			Assert.Contains("value=\"2000\"", page.Body);
+			var year2001 = site.PostBack("AdminRemoveBook.aspx", page, new Dictionary<string, string> {
+				{ "DropDownListSelectYear", "2001" }, { "__EVENTTARGET", "DropDownListSelectYear" } }, null);
+			Assert.Equal(200, year2001.Status);
+			Assert.Contains("<option selected=\"selected\" value=\"2001\">", year2001.Body);
+		}
+
+		[Fact]
+		public void EditPeruValidatesAndSavesTheLocalList()
+		{
+			var page = site.GetAsMaster("AdminEditPeru.aspx");
+			var bad = site.PostBack("AdminEditPeru.aspx", page, new Dictionary<string, string> { { "TextBoxEdit", "4101010013 こころ" } }, "ButtonUpdate");
+			Assert.Contains("Missing ','", bad.Body);
+			var good = site.PostBack("AdminEditPeru.aspx", bad, new Dictionary<string, string> { { "TextBoxEdit", "4101010013,こころ" } }, "ButtonUpdate");
+			Assert.Equal(302, good.Status);
+			Assert.Contains("4101010013,こころ", site.GetAsMaster("AdminEditPeru.aspx").Body);
+		}
+
+		[Fact]
+		public void WebServiceImportsAnArticle()
+		{
+			string xmlcol = "<content xmlns=\"http://www.sellavio.co.jp/ns/magsite1/content\"><subject>取り込んだ記事</subject>"
+				+ "<bodyType>PlaneText</bodyType><body>取り込んだ本文</body><renderedDate>00010101000000</renderedDate></content>";
+			string soap = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
+				+ "<AddContents xmlns=\"http://www.publisher.example/ms/magsite2/admin/ws/\"><keyword>%E2%96%B2</keyword><itemID>20240909090909</itemID>"
+				+ "<rootShortKeyword></rootShortKeyword><xmlcol>" + HttpUtility.HtmlEncode(xmlcol) + "</xmlcol><accessCount>5</accessCount></AddContents></soap:Body></soap:Envelope>";
+			Assert.Equal(401, site.Send("POST", "AdminWebService.asmx", "text/xml; charset=utf-8", Encoding.UTF8.GetBytes(soap)).Status);
+			var answer = site.Send("POST", "AdminWebService.asmx", "text/xml; charset=utf-8", Encoding.UTF8.GetBytes(soap), SiteFixture.Master, SiteFixture.MasterPassword,
+				soapAction: "http://www.publisher.example/ms/magsite2/admin/ws/AddContents");
+			Assert.Equal(200, answer.Status);
+			Assert.Contains("<AddContentsResult>20240909090909</AddContentsResult>", answer.Body);
+			var content = site.Get("Content.modf?id=20240909090909");
+			Assert.Contains("取り込んだ本文", content.Body);
+			Assert.Contains("累計 6", content.Body);
+		}
+	}
+}
