@@ -183,8 +183,9 @@ namespace MagSiteLib
 		public string GetDigestText()
 		{
 			string src = RenderedBody.Length > 0 ? RenderedBody : Body;
-			if (BodyType != EBodyType.PlaneText || RenderedBody.Length > 0) src = Regex.Replace(src, "<[^>]*>", " ");
-			src = Regex.Replace(System.Web.HttpUtility.HtmlDecode(src), @"\s+", " ").Trim();
+			if (BodyType != EBodyType.PlaneText || RenderedBody.Length > 0)
+				src = System.Web.HttpUtility.HtmlDecode(Regex.Replace(src, "<[^>]*>", " "));
+			src = Regex.Replace(src, @"\s+", " ").Trim();
 			return src.Length > 100 ? src.Substring(0, 100) + "…" : src;
 		}
 

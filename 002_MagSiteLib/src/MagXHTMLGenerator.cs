@@ -21,14 +21,12 @@ namespace MagSiteLib
 		public readonly List<string> EmbeddedAsins = new List<string>();
 		public readonly List<string> RepresentAsins = new List<string>();
 
-		private readonly MagAttachedFileInformations info;
 		private readonly bool modulafMode;
 		private readonly bool preview;
 		private string lineNumber;
 
 		public MagXHTMLGenerator(MagNode tree, MagAttachedFileInformations info, bool modulafMode, bool preview)
 		{
-			this.info = info;
 			this.modulafMode = modulafMode;
 			this.preview = preview;
 			StringBuilder sb = new StringBuilder();

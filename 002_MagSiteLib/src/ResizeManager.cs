@@ -25,16 +25,18 @@ namespace MagSiteLib
 		/// </summary>
 		public static void GenerateResizedPictures(ItemID id, string fileName, int width)
 		{
-			string src = FileLayout.GetAttachedFileName(id, fileName);
-			foreach (int w in resizeWidths)
+			if (width <= resizeWidths[0]) return;
+			using (Image img = Image.FromFile(FileLayout.GetAttachedFileName(id, fileName)))
 			{
-				if (w >= width) break;
-				string dir = Path.Combine(FileLayout.GetResizeCacheDirectoryNameWithoutMkDir(id), w.ToString());
-				Directory.CreateDirectory(dir);
-				using (Image img = Image.FromFile(src))
-				using (Bitmap resized = new Bitmap(img, w, Math.Max(1, img.Height * w / img.Width)))
+				foreach (int w in resizeWidths)
 				{
-					resized.Save(Path.Combine(dir, KeywordFileNameEncoder.Encode(fileName)), img.RawFormat);
+					if (w >= width) break;
+					string dir = Path.Combine(FileLayout.GetResizeCacheDirectoryNameWithoutMkDir(id), w.ToString());
+					Directory.CreateDirectory(dir);
+					using (Bitmap resized = new Bitmap(img, w, Math.Max(1, img.Height * w / img.Width)))
+					{
+						resized.Save(Path.Combine(dir, KeywordFileNameEncoder.Encode(fileName)), img.RawFormat);
+					}
 				}
 			}
 		}
@@ -46,6 +48,7 @@ namespace MagSiteLib
 		{
 			const int orientationId = 0x0112;
 			RotateFlipType rotate;
+			Bitmap rotated;
 			using (Image img = Image.FromFile(fullFileName))
 			{
 				if (Array.IndexOf(img.PropertyIdList, orientationId) < 0) return;
@@ -56,10 +59,7 @@ namespace MagSiteLib
 					case 8: rotate = RotateFlipType.Rotate270FlipNone; break;
 					default: return;
 				}
-			}
-			Image rotated;
-			using (Image img = Image.FromFile(fullFileName))
-			{
+				// 元のファイルを閉じてから書き戻すため、複製を回す
 				rotated = new Bitmap(img);
 			}
 			using (rotated)

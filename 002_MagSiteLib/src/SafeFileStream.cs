@@ -17,6 +17,12 @@ namespace MagSiteLib
 				{
 					return new FileStream(path, mode, access, share);
 				}
+				catch (FileNotFoundException)
+				{
+					// 書き手が置き換えている最中(.$$$がある)のときだけ待つ
+					if (retry >= 5 || !File.Exists(Path.ChangeExtension(path, ".$$$"))) throw;
+					Thread.Sleep(100);
+				}
 				catch (IOException)
 				{
 					if (retry >= 5) throw;
