@@ -16,14 +16,22 @@
     <html>
       <head>
         <title>
-          <xsl:value-of select="(it:module/it:title)[1]" />
+          <!-- the primary module's title, else the first main module's -->
+          <xsl:choose>
+            <xsl:when test="it:module[@primary='true']/it:title"><xsl:apply-templates select="(it:module[@primary='true']/it:title)[1]/node()" /></xsl:when>
+            <xsl:otherwise><xsl:apply-templates select="(it:module[@layout='main']/it:title)[1]/node()" /></xsl:otherwise>
+          </xsl:choose>
           <xsl:if test="it:module/it:siteName"> - <xsl:value-of select="it:module/it:siteName" /></xsl:if>
         </title>
         <link rel="stylesheet" type="text/css" href="default.css" />
       </head>
       <body>
         <xsl:apply-templates select="it:div" />
-        <xsl:apply-templates select="it:module[not(@layout='hidden')]" />
+        <!-- the Divider appends the main modules last, so each layout is written in its place -->
+        <xsl:apply-templates select="it:module[@layout='head']" />
+        <xsl:apply-templates select="it:module[@layout='main']" />
+        <xsl:apply-templates select="it:module[@layout='side']" />
+        <xsl:apply-templates select="it:module[@layout='foot']" />
         <xsl:apply-templates select="it:div" />
         <xsl:apply-templates select="it:returnURI" />
       </body>
