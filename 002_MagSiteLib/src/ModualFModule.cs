@@ -755,7 +755,7 @@ namespace MagSiteLib {
     /// Walks the keyword tree depth first and appends each child in order. Children are ordered
     /// newest latest-item first (by the reverse comparer), followed by children that have no item.
     /// Each child is followed at once by its own subtree. For a child that has an item, the
-    /// recursion continues from that item's full keyword rather than the child itself.
+    /// recursion continues from that item's keyword cut to one level below keyword, the child.
     /// </summary>
     static void createLatestItemIDList(System.Collections.ArrayList latestItemIDList, FullKeyword keyword) {
       var query = General.EnumerateOneLevelSubKeywordList(keyword);
@@ -780,7 +780,7 @@ namespace MagSiteLib {
 
         if(item is ItemID) {
           FullKeyword itemKeyword = ContentFileAccessLayer.GetFullKeywordFromItemId((ItemID)item);
-          createLatestItemIDList(latestItemIDList, itemKeyword);
+          createLatestItemIDList(latestItemIDList, new FullKeyword(itemKeyword.Keywords.Take(keyword.Keywords.Length + 1).ToArray()));
         } else {
           createLatestItemIDList(latestItemIDList, (FullKeyword)item);
         }
