@@ -30,7 +30,7 @@ done
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$web" /socket=unix /filename="$run/fcgi.sock" /printlog=False & pids+=($!)
 for i in $(seq 1 100); do [ -S "$run/fcgi.sock" ] && break; sleep 0.2; done
 chmod 666 "$run/fcgi.sock"
-sed -e "s|@RUN@|$run|g" -e "s|@PORT@|$port|g" -e "s|@WEBROOT@|$web|g" -e "s|@DATA@|$data|g" nginx/nginx.conf > "$run/nginx.conf"
+sed -e "s|@USER@|$(id -un) $(id -gn)|" -e "s|@RUN@|$run|g" -e "s|@PORT@|$port|g" -e "s|@WEBROOT@|$web|g" -e "s|@DATA@|$data|g" nginx/nginx.conf > "$run/nginx.conf"
 nginx -c "$run/nginx.conf" -g 'daemon off;' & pids+=($!)
 echo "MagSite: http://127.0.0.1:$port/default.modf (data root $data)"
 wait -n
