@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Web;
 using MimeKit;
 using Xunit;
 
@@ -30,10 +31,14 @@ namespace MagSite.Tests
 		[Fact]
 		public void ArticlePageShowsItsBodyAndCountsAnAccess()
 		{
-			string id = site.Publish("数える記事", "一行目の本文\n二行目の本文", new DateTime(2025, 2, 3, 4, 5, 6));
+			// long enough for ModulaF's Divider, which appends the main modules after the others
+			string line = "二行目の本文" + new string('長', 1500);
+			string id = site.Publish("数える記事", "一行目の本文\n" + line, new DateTime(2025, 2, 3, 4, 5, 6));
 			var first = site.Get("Content.modf?id=" + id);
+			Assert.Contains("<title>数える記事", first.Body);
 			Assert.Contains("<p>一行目の本文</p>", first.Body);
-			Assert.Contains("<p>二行目の本文</p>", first.Body);
+			Assert.Contains("<p>" + line + "</p>", first.Body);
+			Assert.True(first.Body.IndexOf(line) < first.Body.IndexOf("class=\"module foot\""));
 			Assert.Contains("累計 1", first.Body);
 			Assert.Contains("累計 2", site.Get("Content.modf?id=" + id).Body);
 		}
@@ -47,6 +52,17 @@ namespace MagSite.Tests
 			Assert.Equal(200, all.Status);
 			Assert.Contains("すべてのキーワード", all.Body);
 			Assert.Contains("▲", all.Body);
+
+			// two sibling keywords one level down, each with an article: both are listed
+			string parent = "%E2%96%B2~allkw";
+			site.GetAsMaster("AdminFn.aspx?fn=addkw&kw=" + HttpUtility.UrlEncode("%E2%96%B2") + "&new=allkw&sk=allkw");
+			site.GetAsMaster("AdminFn.aspx?fn=addkw&kw=" + HttpUtility.UrlEncode(parent) + "&new=allkwA&sk=allkwa");
+			site.GetAsMaster("AdminFn.aspx?fn=addkw&kw=" + HttpUtility.UrlEncode(parent) + "&new=allkwB&sk=allkwb");
+			site.Publish("兄の記事", "本文", new DateTime(2025, 3, 5, 1, 1, 1), "?kw=" + HttpUtility.UrlEncode(parent + "~allkwA"));
+			site.Publish("弟の記事", "本文", new DateTime(2025, 3, 6, 1, 1, 1), "?kw=" + HttpUtility.UrlEncode(parent + "~allkwB"));
+			all = site.Get("AllKeywords.modf");
+			Assert.Contains("default.modf?s=allkwa", all.Body);
+			Assert.Contains("default.modf?s=allkwb", all.Body);
 		}
 
 		[Fact]
@@ -81,7 +97,9 @@ namespace MagSite.Tests
 			var pic = site.Get("Pic.aspx?id=20250405060708&n=1");
 			Assert.Equal(200, pic.Status);
 			Assert.Contains("src=\"data/attach/20250405060708/photo.png\"", pic.Body);
-			Assert.Equal(200, site.Get("data/attach/20250405060708/photo.png").Status);
+			var image = site.Get("data/attach/20250405060708/photo.png");
+			Assert.Equal(200, image.Status);
+			Assert.Equal("image/png", image.Headers["Content-Type"]);
 			Assert.Equal(200, site.Get("data/resize/20250405060708/320/photo.png").Status);
 			Assert.Contains("Pic.aspx?id=20250405060708&amp;n=1", site.Get("Content.modf?id=20250405060708").Body);
 		}

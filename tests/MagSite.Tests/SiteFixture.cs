@@ -22,6 +22,7 @@ namespace MagSite.Tests
 		public readonly string WebRoot;
 		public readonly string DataRoot;
 		public readonly string BaseUrl;
+		private readonly string privateRoot;
 		private readonly Process process;
 		private readonly StringBuilder log = new StringBuilder();
 		private readonly CookieContainer cookies = new CookieContainer();
@@ -36,7 +37,11 @@ namespace MagSite.Tests
 			}
 			Top = dir;
 			WebRoot = Path.Combine(Top, "001_MagSite", "web");
-			DataRoot = Path.Combine(Path.GetTempPath(), "magsite-test-" + Guid.NewGuid().ToString("N"));
+			// inside a folder that only this user can read, as a home directory is
+			privateRoot = Path.Combine(Path.GetTempPath(), "magsite-test-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(privateRoot);
+			Process.Start("chmod", "700 " + privateRoot).WaitForExit();
+			DataRoot = Path.Combine(privateRoot, "data");
 			foreach (string f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), "*.modf")) {
 				File.Copy(f, Path.Combine(WebRoot, "test-" + Path.GetFileName(f)), true);
 			}
@@ -193,7 +198,7 @@ namespace MagSite.Tests
 				process.WaitForExit(30000);
 			}
 			foreach (string f in Directory.GetFiles(WebRoot, "test-*.modf")) File.Delete(f);
-			try { Directory.Delete(DataRoot, true); } catch (IOException) { }
+			try { Directory.Delete(privateRoot, true); } catch (IOException) { }
 		}
 	}
 
