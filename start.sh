@@ -22,8 +22,8 @@ trap cleanup EXIT
 trap 'exit 0' INT TERM
 # mail receiver, for every address, into a maildir under the data root
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox "$data/maildir" & pids+=($!)
-# stand-ins for openBD and ValueCommerce, on the ports that Web.config names
-for stub in openbd:openBDBaseAddress valuecommerce:valueCommerceBaseAddress; do
+# stand-ins for openBD, ValueCommerce and Amazon's product pages, on the ports that Web.config names
+for stub in openbd:openBDBaseAddress valuecommerce:valueCommerceBaseAddress amazon:peruBaseAddress; do
   stubport=$(grep "\"${stub#*:}\"" "$web/Web.config" | sed -E 's|.*127\.0\.0\.1:([0-9]+)/.*|\1|')
   /usr/bin/python3 "stubs/${stub%%:*}/server.py" "$stubport" & pids+=($!)
 done

@@ -37,7 +37,7 @@ namespace MagSiteLib
 
 		public static BookInfo Load(FullKeyword kw, DateTime dt)
 		{
-			XDocument doc = XDocument.Load(FileLayout.GetAsinContentFileName(kw, dt));
+			XDocument doc = XDocument.Parse(File.ReadAllText(FileLayout.GetAsinContentFileName(kw, dt)));
 
 			string asin = doc.Descendants("asin").First().Value;
 			string comment = doc.Descendants("comment").First().Value;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Web;
 using System.Xml;
@@ -14,14 +15,17 @@ namespace MagSiteLib {
 	/// </summary>
 	public class QueryPeruAsin {
 		/// <summary>
-		/// Built once when the class is first used, so GetGirdle runs at that point. Any exception
-		/// it throws surfaces as TypeInitializationException.
+		/// Held in a class of its own, so that it is built at the first signing, not at the first
+		/// call of any method of this class, as Mono would; GetGirdle runs then. Any exception it
+		/// throws surfaces as TypeInitializationException.
 		/// </summary>
-		private static AmazonProductAdvtApi.SignedRequestHelper helper =
-			new AmazonProductAdvtApi.SignedRequestHelper(
-			 "YOUR_AWS_ACCESS_KEY_ID",
-				GetGirdle(),
-				"ecs.amazonaws.jp");
+		private static class signer {
+			public static readonly AmazonProductAdvtApi.SignedRequestHelper helper =
+				new AmazonProductAdvtApi.SignedRequestHelper(
+				 "YOUR_AWS_ACCESS_KEY_ID",
+					GetGirdle(),
+					"ecs.amazonaws.jp");
+		}
 
 		#region 暗号処理
 		public static string GetGirdle() {
@@ -70,7 +74,7 @@ namespace MagSiteLib {
 				peruAsinCode = asin10;
 			}
 
-			HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create("https://www.amazon.co.jp/dp/" + peruAsinCode);
+			HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create((ConfigurationManager.AppSettings["peruBaseAddress"] ?? "https://www.amazon.co.jp/") + "dp/" + peruAsinCode);
 
 			req.KeepAlive = false;
 
@@ -130,7 +134,7 @@ namespace MagSiteLib {
 				dic["AssociateTag"] = associateID;
 			}
 
-			return helper.Sign(dic);
+			return signer.helper.Sign(dic);
 		}
 
 		/// <summary>
@@ -166,7 +170,7 @@ namespace MagSiteLib {
 				dic["AssociateTag"] = associateID;
 			}
 
-			return helper.Sign(dic);
+			return signer.helper.Sign(dic);
 		}
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using Xunit;
 
@@ -84,11 +85,33 @@ namespace MagSite.Tests
 		[Fact]
 		public void AddBookShowsTheAmazonErrorAndRefusesAnUnconfirmedBook()
 		{
-			var page = site.GetAsMaster("AdminAddBook.aspx");
-			var confirmed = site.PostBack("AdminAddBook.aspx", page, new Dictionary<string, string> { { "TextBoxAsin", "4101010013" } }, "ButtonConfirm");
+			// a real-looking associate ID takes the signed path, whose secret is withheld
+			string kw = "?kw=" + HttpUtility.UrlEncode("%E2%96%B2~signed");
+			site.GetAsMaster("AdminFn.aspx?fn=addkw&kw=%25E2%2596%25B2&new=signed&sk=signed");
+			Assert.Equal(302, site.PostBack("AdminEditDef.aspx" + kw, site.GetAsMaster("AdminEditDef.aspx" + kw),
+				new Dictionary<string, string> { { "TextBoxPeruAssociateID", "tag-22" } }, "ButtonSubmit").Status);
+			var page = site.GetAsMaster("AdminAddBook.aspx" + kw);
+			var confirmed = site.PostBack("AdminAddBook.aspx" + kw, page, new Dictionary<string, string> { { "TextBoxAsin", "4101010013" } }, "ButtonConfirm");
 			Assert.Contains("Amazon.co.jpよりの情報の取得に失敗しました (4101010013)", HttpUtility.HtmlDecode(confirmed.Body));
-			var added = site.PostBack("AdminAddBook.aspx", confirmed, new Dictionary<string, string> { { "TextBoxComment", "c" } }, "ButtonAdd");
+			var added = site.PostBack("AdminAddBook.aspx" + kw, confirmed, new Dictionary<string, string> { { "TextBoxComment", "c" } }, "ButtonAdd");
 			Assert.Contains("まだアイテムが確認されていません。", added.Body);
+		}
+
+		[Fact]
+		public void AddListAndRemoveABookOfTheAmazonStandIn()
+		{
+			// the root keyword's associate ID is "*": the product page is read without authentication
+			var page = site.GetAsMaster("AdminAddBook.aspx");
+			var confirmed = site.PostBack("AdminAddBook.aspx", page, new Dictionary<string, string> { { "TextBoxAsin", "4003101014" } }, "ButtonConfirm");
+			Assert.Contains("<h2 class=\"peruTitle\">吾輩は猫である (岩波文庫)</h2>", confirmed.Body);
+			Assert.Equal(302, site.PostBack("AdminAddBook.aspx", confirmed, new Dictionary<string, string> { { "TextBoxComment", "名作" } }, "ButtonAdd").Status);
+
+			var list = site.GetAsMaster("AdminRemoveBook.aspx");
+			Match item = Regex.Match(list.Body, "<option value=\"([0-9]{14}_4003101014 吾輩は猫である \\(岩波文庫\\))\">");
+			Assert.True(item.Success, list.Body);
+			var removed = site.PostBack("AdminRemoveBook.aspx", list, new Dictionary<string, string> { { "ListBoxItems", item.Groups[1].Value } }, "ButtonRemove");
+			Assert.Equal(302, removed.Status);
+			Assert.DoesNotContain("4003101014", site.GetAsMaster("AdminRemoveBook.aspx").Body);
 		}
 
 		[Fact]
