@@ -31,8 +31,9 @@ namespace MagSiteLib {
 		/// </summary>
 		public bool IsError {
 			get {
-				// A missing document counts as an error, so it is never cached.
-				if (PeruDocument == null) return true;
+				// A missing document, or the empty one left by a failed request, counts as an error,
+				// so it is never cached.
+				if (PeruDocument == null || PeruDocument.DocumentElement == null) return true;
 
 				// Only Errors elements in this namespace count. A document with no Errors element
 				// yields an empty list and is not an error.

@@ -105,6 +105,20 @@ namespace MagSite.Tests
 		}
 
 		[Fact]
+		public void ArticleWithAnAmazonCodeShowsTheProductTitleAndAnUnknownCodeItsPage()
+		{
+			string known = site.Publish("商品の記事", "$$asin B00ABCDEFG", new DateTime(2025, 9, 1, 1, 1, 1), bodyType: "MagML");
+			var page = site.Get("Content.modf?id=" + known);
+			Assert.Equal(200, page.Status);
+			Assert.Contains(">交響曲第9番 [CD]</a>", page.Body);
+
+			string unknown = site.Publish("知らない商品の記事", "$$asin B00ZZZZZZZ", new DateTime(2025, 9, 2, 1, 1, 1), bodyType: "MagML");
+			page = site.Get("Content.modf?id=" + unknown);
+			Assert.Equal(200, page.Status);
+			Assert.Contains("<title>知らない商品の記事", page.Body);
+		}
+
+		[Fact]
 		public void RssAndSiteMapNameTheArticle()
 		{
 			string id = site.Publish("配信される記事", "本文", new DateTime(2025, 5, 6, 7, 8, 9));
