@@ -15,7 +15,7 @@ cat > "$web/local.config" <<EOF
   <add key="dataRoot" value="$data" />
 </appSettings>
 EOF
-run=$(mktemp -d); chmod 755 "$run"
+run=$(mktemp -d)
 pids=()
 cleanup() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; rm -rf "$run"; }
 trap cleanup EXIT
@@ -29,7 +29,6 @@ for stub in openbd:openBDBaseAddress valuecommerce:valueCommerceBaseAddress amaz
 done
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$web" /socket=unix /filename="$run/fcgi.sock" /printlog=False & pids+=($!)
 for i in $(seq 1 100); do [ -S "$run/fcgi.sock" ] && break; sleep 0.2; done
-chmod 666 "$run/fcgi.sock"
 sed -e "s|@USER@|$(id -un) $(id -gn)|" -e "s|@RUN@|$run|g" -e "s|@PORT@|$port|g" -e "s|@WEBROOT@|$web|g" -e "s|@DATA@|$data|g" nginx/nginx.conf > "$run/nginx.conf"
 nginx -c "$run/nginx.conf" -g 'daemon off;' & pids+=($!)
 echo "MagSite: http://127.0.0.1:$port/default.modf (data root $data)"
