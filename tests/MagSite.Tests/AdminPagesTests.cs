@@ -51,8 +51,10 @@ namespace MagSite.Tests
 			var preview = site.PostBack(draft, page, new Dictionary<string, string> {
 				{ "TextBoxTitle", "MagMLの記事" }, { "TextBoxBody", "$$ref 20240101123456 参照先" }, { "DropDownListBodyType", "MagML" } }, "ButtonPreview");
 			Assert.Contains("<a href=\"Content.modf?id=20240101123456\">参照先</a>", preview.Body);
+			var fixedParams = site.PostBack(draft, preview, new Dictionary<string, string> { { "TextBoxBody", "$$asin 9784101010014" } }, "ButtonFixParams");
+			Assert.Contains("$$asin 9784101010014", fixedParams.Body);
 
-			var refused = site.PostBack(draft, preview, new Dictionary<string, string> { { "TextBoxBody", "$$unknown markup" } }, "ButtonWrite");
+			var refused = site.PostBack(draft, fixedParams, new Dictionary<string, string> { { "TextBoxBody", "$$unknown markup" } }, "ButtonWrite");
 			Assert.Equal(200, refused.Status);
 			Assert.Contains("MagMLの記述エラーが検出されました。", refused.Body);
 
@@ -66,7 +68,10 @@ namespace MagSite.Tests
 			Assert.DoesNotContain("<option value=\"1: メモ (memo.txt)\">", deleted.Body);
 			Assert.False(File.Exists(stored));
 
-			var published = site.PostBack(draft, deleted, new Dictionary<string, string> {
+			var badDay = site.PostBack(draft, deleted, new Dictionary<string, string> {
+				{ "TextBoxBody", "公開する本文" }, { "TextBoxYear", "2024" }, { "TextBoxMonth", "4" }, { "TextBoxDay", "31" } }, "ButtonWrite");
+			Assert.Contains("日は1以上、30以下の整数でなければなりません。", badDay.Body);
+			var published = site.PostBack(draft, badDay, new Dictionary<string, string> {
 				{ "TextBoxBody", "公開する本文" }, { "TextBoxYear", "2024" }, { "TextBoxMonth", "2" }, { "TextBoxDay", "3" },
 				{ "TextBoxHour", "4" }, { "TextBoxMinute", "5" }, { "TextBoxSecond", "6" } }, "ButtonWrite");
 			Assert.Equal(302, published.Status);
@@ -75,11 +80,29 @@ namespace MagSite.Tests
 			Assert.Equal(302, edit.Status);
 			string copy = edit.Headers["Location"].TrimStart('/');
 			Assert.Contains("id=70240203040506", copy);
-			var replaced = site.PostBack(copy, site.GetAsMaster(copy), new Dictionary<string, string> { { "TextBoxTitle", "直した記事" } }, "ButtonWrite");
+			site.PostBack(copy, site.GetAsMaster(copy), new Dictionary<string, string> { { "TextBoxTitle", "直した記事" } }, "ButtonPreview");
+			// a writer without rights to the keyword is refused and leaves the open copy as it is
+			Assert.Equal(500, site.Get("AdminWrite.aspx?id=20240203040506", SiteFixture.Writer, SiteFixture.WriterPassword).Status);
+			var replaced = site.PostBack(copy, site.GetAsMaster(copy), new Dictionary<string, string>(), "ButtonWrite");
 			Assert.Equal(302, replaced.Status);
 			var content = site.Get("Content.modf?id=20240203040506");
 			Assert.Contains("直した記事", content.Body);
 			Assert.Contains("公開する本文", content.Body);
+		}
+
+		[Fact]
+		public void ShopSearchListsTheStandInsProducts()
+		{
+			string kw = "?kw=" + HttpUtility.UrlEncode("%E2%96%B2~shop");
+			site.GetAsMaster("AdminFn.aspx?fn=addkw&kw=%25E2%2596%25B2&new=shop&sk=shop");
+			Assert.Equal(302, site.PostBack("AdminEditDef.aspx" + kw, site.GetAsMaster("AdminEditDef.aspx" + kw),
+				new Dictionary<string, string> { { "TextBoxValueCommerceToken", "token1" } }, "ButtonSubmit").Status);
+			string draft = site.NewDraft(kw);
+			// the Amazon search's page box stands at 2: a new shop search still starts at page 1
+			var found = site.PostBack(draft, site.GetAsMaster(draft), new Dictionary<string, string> {
+				{ "TextBoxValueCommerceSeach", "夏目" }, { "TextBoxCurrentSearchPage", "2" } }, "ButtonValueCommerceSeach");
+			Assert.Contains(">こころ (新潮文庫)</a>", found.Body);
+			Assert.Contains("TotalResults: 2 TotalPages: 1", found.Body);
 		}
 
 		[Fact]

@@ -138,9 +138,11 @@ namespace MagSite.Tests
 			Assert.Contains("<error>0</error>", accepted.Body);
 			Assert.Contains("Ping</a> (Other) Hello", site.Get("Content.modf?id=" + id).Body);
 
+			// an unknown ID is refused before the linking page is read
 			var refused = site.Send("POST", "tb.aspx/20990101000000", "application/x-www-form-urlencoded",
-				form(ping.Replace(id, "20990101000000")));
+				form("title=Ping&excerpt=Hello&blog_name=Other&url=" + Uri.EscapeDataString(site.BaseUrl + "List.modf")));
 			Assert.Contains("<error>1</error>", refused.Body);
+			Assert.Contains("ID: [20990101000000]は存在しません。", refused.Body);
 			Assert.Contains("<error>1</error>", site.Get("tb.aspx/" + id).Body);
 		}
 

@@ -54,14 +54,14 @@ namespace MagSite
 		}
 
 		/// <summary>
-		/// This is true only while editing a copy of a published item. It is read by the mail
-		/// reports after handlingItemID has been reset to NoItem in ButtonWrite_Click, so check
-		/// whether NoItem reports as a duplicated draft before relying on the update wording.
+		/// This is true only while editing a copy of a published item. It reads the ID of the
+		/// request, since the mail reports run after handlingItemID has been reset to NoItem in
+		/// ButtonWrite_Click.
 		/// </summary>
 		bool editMode
 		{
 			get {
-				return handlingItemID.IsDuplicatedDraftItemID();
+				return URIQueryParser.ParseID(Request.Params).IsDuplicatedDraftItemID();
 			}
 		}
 
@@ -168,14 +168,11 @@ namespace MagSite
 		{
 			int year = getIntegerValue(TextBoxYear.Text, 2, 9999, "年");
 			int month = getIntegerValue(TextBoxMonth.Text, 1, 12, "月");
-			int day = getIntegerValue(TextBoxDay.Text, 1, 31, "日");
+			int day = getIntegerValue(TextBoxDay.Text, 1, DateTime.DaysInMonth(year, month), "日");
 			int hour = getIntegerValue(TextBoxHour.Text, 0, 23, "時");
 			int minute = getIntegerValue(TextBoxMinute.Text, 0, 59, "分");
 			int second = getIntegerValue(TextBoxSecond.Text, 0, 59, "秒");
 
-			// Each field is range-checked alone, so day 31 in a 30-day month passes here and makes
-			// the DateTime constructor throw ArgumentOutOfRangeException. That is not the
-			// FormatException the callers catch.
 			return new DateTime(year, month, day, hour, minute, second);
 		}
 
@@ -264,10 +261,9 @@ namespace MagSite
 			{
 				if (isInvalidChar(ch))
 				{
-					// The position given is the report builder's current length, not the
-					// character's index in the text, which is why the heading calls the counts
-					// approximate.
-					errors.AppendFormat("{0}文字目の{1,8:x4}を半角空白文字に置き換えました。\r\n", errors.Length, (int)ch);
+					// The position counts line breaks as characters, which is why the heading calls
+					// the counts approximate.
+					errors.AppendFormat("{0}文字目の{1,8:x4}を半角空白文字に置き換えました。\r\n", sb.Length + 1, (int)ch);
 					sb.Append(' ');
 				}
 				else
@@ -682,6 +678,8 @@ namespace MagSite
 				// 通常記事の書き換え。一旦ドラフト領域にコピーする
 
 				ItemID draftItemID = handlingItemID.ToDuplicatedDraftItemID();
+				Item item = ContentFileAccessLayer.GetItem(handlingItemID);
+				Authorization.ConfirmAccessPermission(User.Identity.Name, item.Keyword);
 				// Opening the same published item again discards the earlier draft copy, so the
 				// newest copy from the published item wins. Unsaved edits in the older copy are
 				// lost.
@@ -690,7 +688,6 @@ namespace MagSite
 					// 新たに開かれたほうを採用する
 					DraftManager.Remove(draftItemID);
 				}
-				Item item = ContentFileAccessLayer.GetItem(handlingItemID);
 				DraftManager.AddDuplicatedDraftItem(item, draftItemID);
 
 				string url = Request.FilePath;
@@ -1067,9 +1064,10 @@ namespace MagSite
 
             // pngConvertRequiredによるファイル名変換を行ってから存在検査し、警告する
             string fullFileName = FileLayout.GetAttachedFileName(handlingItemID, fileName);
-			// An existing file is overwritten. The warning is set before the description check,
-			// and a later message replaces it.
-			if (File.Exists(fullFileName))
+			// An existing file is overwritten, and its entry takes the new description and size.
+			// The warning is set before the description check, which may replace it.
+			bool overwritten = File.Exists(fullFileName);
+			if (overwritten)
 			{
 				setErrorMessage(fileName + "は既に存在します。ファイルは上書きされました。");
 			}
@@ -1120,11 +1118,19 @@ namespace MagSite
 			{
 				ResizeManager.GenerateResizedPictures(item.ItemID, fileName, imageSize.Width);
 
+				foreach (Item.AttachedFile f in item.AttachedFiles)
+				{
+					if (f.FileName == fileName)
+					{
+						newNum = f.Number;
+						item.RemoveAttahedFile(newNum);
+					}
+				}
 				item.AddAttahedFile(newNum, fileName, TextBoxFileTitle.Text.Trim(), imageSize, false);
 				item.Update();
 			}
 
-			setNormalMessage("アップロード完了");
+			if (!overwritten) setNormalMessage("アップロード完了");
 
 			initializeUpload();
 			updateListBoxFiles();
@@ -1296,7 +1302,7 @@ namespace MagSite
         void valueCommerceSearch(string keywords, string title, string associateId, string category = null, string ec_code = null)
         {
             int page;
-            if (!int.TryParse(TextBoxCurrentSearchPage.Text, out page)) page = 1;
+            if (!int.TryParse(TextBoxValueCommerceSeachPage.Text, out page)) page = 1;
     		IEnumerable<ValueCommerceSerachResultRecord> result;
             try
             {
@@ -1413,8 +1419,7 @@ namespace MagSite
 			var totalPages2 = 1;
 			foreach (int each in totalPages) totalPages2 = each;
 
-			// Unlike the TryParse above, this throws when the page box is not an integer.
-			var currentPage = int.Parse( TextBoxCurrentSearchPage.Text);
+			var currentPage = page;
 					
 			
 			buildSearchNavigation(sb, totalPages2, currentPage,"Peru" );
@@ -1475,7 +1480,7 @@ namespace MagSite
 					// Everything after the first 10 to 13 letters or digits is dropped. For
 					// "$$asin title 4101010013 x" that gives "$$asin 4101010013". A word of ten
 					// letters in the title would be taken instead of the code.
-					line = Regex.Replace(line, @"(?<asin>\$\$asinr?)[ \t]+.+?(?<id>[0-9a-zA-Z]{10,13}).*", "${asin} ${id}");
+					line = Regex.Replace(line, @"(?<asin>\$\$asinr?)[ \t]+.*?(?<id>[0-9a-zA-Z]{10,13}).*", "${asin} ${id}");
 					sb.AppendLine(line);
 				}
 			}

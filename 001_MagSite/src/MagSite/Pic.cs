@@ -71,7 +71,7 @@ namespace MagSite
 						url_str = "Content.modf?id=" + current.ItemID;
 					}
 
-					if((url_str != string.Empty) && (url_str.IndexOf('/') < 0) && (url_str.IndexOf('<') < 0))
+					if((url_str != string.Empty) && (url_str.IndexOf('/') < 0) && (url_str.IndexOf('<') < 0) && (url_str.IndexOf(':') < 0))
 					{
 						p.WriteText("[");
 						p.WriteAText(url_str, "戻る");

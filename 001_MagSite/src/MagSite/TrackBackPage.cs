@@ -261,6 +261,14 @@ namespace MagSite
 			string blogName = simpleCheck("blog_name");
 			if(blogName == string.Empty) return;
 
+			//itemIDが無ければ拒否 - スパム対策
+			if(!ContentFileAccessLayer.IsExist(itemID))
+			{
+				writeTrackBackResponse(true,
+					"ID: [" + idStr + "]は存在しません。TrackBack pingは受け付けられませんでした。");
+				return;
+			}
+
 			if(isSpam(itemID, url))
 			{
 				return;
@@ -271,14 +279,6 @@ namespace MagSite
 				new TrackBackRecord(itemID, 
 					title, excerpt, url, blogName,
 					IPAddress.Parse(Request.UserHostAddress), DateTime.Now);
-
-			//itemIDが無ければ拒否 - スパム対策
-			if(!ContentFileAccessLayer.IsExist(itemID))
-			{
-				writeTrackBackResponse(true,
-					"ID: [" + idStr + "]は存在しません。TrackBack pingは受け付けられませんでした。");
-				return;
-			}
 			TrackBackRecordManager.AddRecord(itemID, record);
 
 
