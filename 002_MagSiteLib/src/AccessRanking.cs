@@ -95,13 +95,15 @@ namespace MagSiteLib {
 		/// <returns>target の点数</returns>
 		public long GetCount(object target) {
 			// Targets match by their ToString text. A target not in the list counts as 0.
-			foreach (PointTargetPair ranking in list) {
-				if (ranking.Target.ToString() == target.ToString()) {
-					return ranking.Count;
+			lock (this) {
+				foreach (PointTargetPair ranking in list) {
+					if (ranking.Target.ToString() == target.ToString()) {
+						return ranking.Count;
+					}
 				}
-			}
 
-			return 0;
+				return 0;
+			}
 		}
 
 		/// <summary>

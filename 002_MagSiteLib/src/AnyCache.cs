@@ -21,7 +21,9 @@ namespace MagSiteLib {
 		/// 要素がキャッシュ データベースに含まれているかどうかを判定する
 		/// </summary>
 		public bool IsItemInCache(TKey key) {
-			return cache.ContainsKey( key );
+			lock (cache) {
+				return cache.ContainsKey( key );
+			}
 		}
 
 		/// <summary>
@@ -34,6 +36,7 @@ namespace MagSiteLib {
 			List<TKey> nonCacheKeyLst = new List<TKey>();
 
 			//	キーを舐めて、キャッシュに有るものはそこから取り、無いものは後でまとめて取得する。
+			lock (cache)
 			foreach (TKey key in keys) {
 				// Cached keys fill their slot right away. Uncached keys get a null placeholder and
 				// are fetched together in one getter call, in key order.
@@ -58,9 +61,14 @@ namespace MagSiteLib {
 				if (j >= resultLst.Count()) break;
 
 				// Results fill the null slots in order, so the getter must return values in the
-				// same order as the keys it was given.
+				// same order as the keys it was given. Values found are kept for later calls.
 				while (resultLst[j] != null) {
 					j++;
+				}
+				if (getOpes[i] != null) {
+					lock (cache) {
+						cache[nonCacheKeyLst[i]] = getOpes[i];
+					}
 				}
 
 				resultLst[j++] = getOpes[i];

@@ -71,15 +71,18 @@ namespace MagSiteLib
 
         private static string getPictureUrl(string text, string extention, Hashtable table)
         {
-            if (table[text] != null)
+            lock (typeof(BitmapText))
             {
-                return (string)(table[text]);
-            }
+                if (table[text] != null)
+                {
+                    return (string)(table[text]);
+                }
 
-            createBitmapTextFile(text);
-            string result = FileLayout.ExternalDocumentRootURLHeader + "text/" + EncodeText(text) + extention;
-            table.Add(text, result);
-            return result;
+                createBitmapTextFile(text);
+                string result = FileLayout.ExternalDocumentRootURLHeader + "text/" + EncodeText(text) + extention;
+                table.Add(text, result);
+                return result;
+            }
         }
 
         public static string GetPictureUrlPng(string text)
@@ -94,8 +97,11 @@ namespace MagSiteLib
 
         public static void Reset()
         {
-            tablePng.Clear();
-            tableGif.Clear();
+            lock (typeof(BitmapText))
+            {
+                tablePng.Clear();
+                tableGif.Clear();
+            }
         }
     }
 }

@@ -62,10 +62,11 @@ namespace MagSiteLib {
 				if (!isTimerActive) return;
 
 				isTimerActive = false;
-				// Holding the single slot keeps the callback thread blocked at its WaitOne until
-				// startTimer releases it.
-				houseKeeperLocker.WaitOne();
 			}
+			// Holding the single slot keeps the callback thread blocked at its WaitOne until
+			// startTimer releases it. It is taken outside the class lock, which a running cycle
+			// needs to finish and give the slot back.
+			houseKeeperLocker.WaitOne();
 		}
 
 		/// <summary>

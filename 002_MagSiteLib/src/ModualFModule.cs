@@ -1340,13 +1340,13 @@ namespace MagSiteLib {
         foreach (var pair in query) {
           var info = BookInfo.Load(keyword, pair);
           var item = MagSiteLib.WriteLib.peruAsinItemCache.GetAsinItem(info.Asin, System.DateTime.Now, sectionDef, sectionDef.PeruAssociateID);
+          if (item.IsError) continue;
 
           writer.WriteStartElement("li", "http://www.w3.org/1999/xhtml");
           writer.WriteStartElement("a", "http://www.w3.org/1999/xhtml");
           var detailPageURLs = item.PeruDocument.GetElementsByTagName("DetailPageURL", "http://webservices.amazon.com/AWSECommerceService/2011-08-01");
           var titles = item.PeruDocument.GetElementsByTagName("Title", "http://webservices.amazon.com/AWSECommerceService/2011-08-01");
-          // Assumes the document has at least one DetailPageURL and one Title. An error item or an
-          // empty result throws here, after the opening elements have already been written.
+          // Assumes that a document without errors has at least one DetailPageURL and one Title.
           writer.WriteAttributeString("href", detailPageURLs[0].InnerText);
           writer.WriteString(titles[0].InnerText);
           if(!string.IsNullOrWhiteSpace(info.Comment)){
@@ -1401,6 +1401,7 @@ namespace MagSiteLib {
         {
           var info = BookInfo.Load(keyword, pair);
           var item = MagSiteLib.WriteLib.peruAsinItemCache.GetAsinItem(info.Asin, System.DateTime.Now, sectionDef, sectionDef.PeruAssociateID);
+          if (item.IsError) continue;
 
           writer.WriteStartElement("li", "http://www.w3.org/1999/xhtml");
           writer.WriteStartElement("a", "http://www.w3.org/1999/xhtml");

@@ -42,7 +42,9 @@ namespace MagSiteLib
                     {
                         txt = System.IO.File.ReadAllText(peruAsinFileName);
                     }
-                    dic = new Dictionary<string, string>();
+                    // Filled aside and kept only once the whole file is read, so a line that throws
+                    // leaves nothing cached and the next call reads the file again.
+                    var fresh = new Dictionary<string, string>();
                     using (System.IO.StringReader sr = new System.IO.StringReader(txt))
                     {
                         while (true)
@@ -57,13 +59,14 @@ namespace MagSiteLib
                                 var productCode = line.Substring(0, 10);
                                 var productTitle = line.Substring(11);
                                 // For a duplicate code the first line in the file wins.
-                                if (dic.ContainsKey(productCode) == false)
+                                if (fresh.ContainsKey(productCode) == false)
                                 {
-                                    dic.Add(productCode, productTitle);
+                                    fresh.Add(productCode, productTitle);
                                 }
                             }
                         }
                     }
+                    dic = fresh;
                 }
 
                 if (dic.TryGetValue(peruAsinCode, out productName))

@@ -65,13 +65,12 @@ namespace MagSiteLib {
 		}
 
 		internal static XmlDocument GetByHttpWithoutAuth(string peruAsinCode) {
-			// A code longer than ten characters is replaced by whatever Isbn.TryConvertTo10 writes
-			// to asin10.
+			// A code longer than ten characters is replaced by its ISBN-10 where it has one.
 			if (peruAsinCode.Length > 10) {
 				string asin10;
 
-				Isbn.TryConvertTo10(peruAsinCode, out asin10);
-				peruAsinCode = asin10;
+				if (Isbn.TryConvertTo10(peruAsinCode, out asin10))
+					peruAsinCode = asin10;
 			}
 
 			HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create((ConfigurationManager.AppSettings["peruBaseAddress"] ?? "https://www.amazon.co.jp/") + "dp/" + peruAsinCode);

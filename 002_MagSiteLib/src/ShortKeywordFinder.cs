@@ -19,9 +19,7 @@ namespace MagSiteLib
 		/// </summary>
 		public static void Reset()
 		{
-			// This takes the SectionDefManager type lock, the same one held by
-			// SectionDefManager.Reset, rather than this class's own lock.
-			lock (typeof(SectionDefManager))
+			lock (typeof(ShortKeywordFinder))
 			{
 				table.Clear();
 			}
@@ -81,6 +79,7 @@ namespace MagSiteLib
 		{
 			// Removing during the foreach is only possible because the method returns right after
 			// Remove. Throws if the keyword has no alias.
+			lock (typeof(ShortKeywordFinder))
 			foreach (string k in table.Keys)
 			{
 				if (table[k] == fullkeyword)

@@ -29,9 +29,10 @@ namespace MagSiteLib
     public class ValueCommerceLib
     {
         //バリューコマースの検索：ローカルデータは参照しない
-        public static int totalResults=0;
-        public static int totalPages=0;
-        public static string ErrorMessage;
+        // kept per thread, so each request reads the figures of its own search
+        [ThreadStatic] public static int totalResults;
+        [ThreadStatic] public static int totalPages;
+        [ThreadStatic] public static string ErrorMessage;
 
         private static byte[] loadBytesCommon(string uri)
         {

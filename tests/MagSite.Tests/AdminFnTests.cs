@@ -95,6 +95,7 @@ namespace MagSite.Tests
 
 			var wait = site.GetAsMaster("AdminFn.aspx?fn=tbwait&id=20230404040404");
 			string proc = HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(wait.Body, "href=\"(AdminFn.aspx\\?fn=proc[^\"]*)\"").Groups[1].Value);
+			Assert.Contains("TrackBack ping送信中", site.GetAsMaster("AdminFn.aspx?fn=proc&id=20230404040404").Body);
 			var notify = site.GetAsMaster(proc);
 			Assert.Contains("TrackBack ping送信中", notify.Body);
 			string refresh = notify.Headers["REFRESH"];

@@ -55,6 +55,17 @@ namespace MagSite.Tests
 		}
 
 		[Fact]
+		public void AnyCacheAsksOnlyForWhatItHasNotFound()
+		{
+			var asked = new System.Collections.Generic.List<string>();
+			var cache = new AnyCache<string, string>(keys => { asked.AddRange(keys); return keys.Select(k => k == "none" ? null : k.ToUpper()).ToArray(); });
+			Assert.Equal(new[] { "A", null }, cache.GetItem(new[] { "a", "none" }));
+			Assert.Equal(new[] { "B", "A", null }, cache.GetItem(new[] { "b", "a", "none" }));
+			Assert.Equal(new[] { "a", "none", "b", "none" }, asked);
+			Assert.True(cache.IsItemInCache("a") && !cache.IsItemInCache("none"));
+		}
+
+		[Fact]
 		public void FullKeywordEncodingParentAndSubKeyword()
 		{
 			FullKeyword child = new FullKeyword(new[] { "▲", "本/雑誌", "a.b~c*" });

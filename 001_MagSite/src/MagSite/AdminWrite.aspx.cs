@@ -1325,7 +1325,8 @@ namespace MagSite
 			
 			sb.Append("<table style='width: 95%'><tr><th>CODE</th><th>ISBN</th><th>title</th><th>description</th><th>MagML</th><th>picture</th></tr>");
 
-			foreach (var i in result)
+			// A failed search returns null, with its error in ErrorMessage above.
+			foreach (var i in result ?? new ValueCommerceSerachResultRecord[0])
 			{
 				sb.AppendFormat("<tr><td>{0}</td><td>{1}</td><td><a href='{2}' target='_blank' >{3}</a></td><td>{4}</td>",
 					i.productCode, i.isbn, HttpUtility.HtmlEncode(i.url), 

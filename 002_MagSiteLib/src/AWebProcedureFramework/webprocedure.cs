@@ -51,6 +51,7 @@ namespace AWebProcedureFramework {
 			// first one.
 			if (!itemTable.ContainsKey(item.ItemIDName)) {
 				itemTable.Add(item.ItemIDName, item);
+				if (defaultItem == null) defaultItem = item;
 			}
 
 			StringBuilder cmd = new StringBuilder();
@@ -133,6 +134,9 @@ namespace AWebProcedureFramework {
 		/// </summary>
 		static Hashtable itemTable = new Hashtable() ;
 
+		/// <summary>
+		/// The first item registered; Reset keeps it.
+		/// </summary>
 		static WebProcedureItem defaultItem = null;
 	}
 }
