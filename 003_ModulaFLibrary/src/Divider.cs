@@ -4,6 +4,7 @@ using System.Xml;
 using System.Xml.Xsl;
 using System.Collections;
 using System.Xml.XPath;
+using System.Linq;
 
 namespace ModulaFLibrary
 {
@@ -21,7 +22,8 @@ namespace ModulaFLibrary
 			// Only main-layout modules directly under the root are taken; each is detached from
 			// the document so that only the chosen page's modules are appended back later.
 			XmlNodeList nl = doc.SelectNodes("/it:modulafContent/it:module[@layout='main']", nsmgr);
-			foreach (XmlNode node in nl) {
+			// Read whole before any removal, since the list may be filled as it is enumerated.
+			foreach (XmlNode node in nl.Cast<XmlNode>().ToArray()) {
 				temp.Add(node);
 				node.ParentNode.RemoveChild(node);
 			}
@@ -86,7 +88,8 @@ namespace ModulaFLibrary
 					//  シーケンス指示された要素が子要素にある場合は
 					//  それを打ち切って除き、長さを数えるのはそれ以下から
 					//
-					if(child.NamespaceURI == "http://www.sellavio.co.jp/xmlns/modulaf/interim") {
+					//  その最初のものだけを数え、二つ目以降は他の子要素と同じくコピーする
+					if(result == null && child.NamespaceURI == "http://www.sellavio.co.jp/xmlns/modulaf/interim") {
 						if(child.LocalName == "body" || child.LocalName == "referList"
 						   || child.LocalName == "trackBackList" || child.LocalName == "trackBackURI"
 						   || child.LocalName == "peruList"

@@ -14,7 +14,9 @@ namespace ModulaFLibrary
 
 		public static void Reset(string modulePath) {
 			modulePaths = Util.PathExtractor(modulePath);
-			modulePathCache.Clear();
+			lock (modulePathCache) {
+				modulePathCache.Clear();
+			}
 		}
 		
 		static ModuleFinder() {
@@ -32,7 +34,9 @@ namespace ModulaFLibrary
 			foreach (string modulePath in modulePaths) {
 				string result = Path.Combine(modulePath, filename);
 				if (File.Exists(result)) {
-					modulePathCache[filename.ToLower()] = result;
+					lock (modulePathCache) {
+						modulePathCache[filename.ToLower()] = result;
+					}
 					return result;
 				}
 			}

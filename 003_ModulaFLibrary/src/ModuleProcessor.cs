@@ -17,7 +17,9 @@ namespace ModulaFLibrary
 		private static Hashtable moduleCache = new Hashtable();
 
 		public static void Reset() {
-			moduleCache.Clear();
+			lock (moduleCache) {
+				moduleCache.Clear();
+			}
 		}
 		
 		private static bool callCheckConditionInAssemblyModule(string condName,
@@ -236,7 +238,9 @@ namespace ModulaFLibrary
 			if (result == null) {
 				result = new XmlDocument();
 				result.Load(filepath);
-				moduleCache[filepath] = result;
+				lock (moduleCache) {
+					moduleCache[filepath] = result;
+				}
 			}
 			return result;
 		}

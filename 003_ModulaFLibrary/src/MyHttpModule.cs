@@ -7,6 +7,7 @@ using System.Web.SessionState;
 using System.Xml;
 using System.Xml.Xsl;
 using System.Xml.XPath;
+using System.Linq;
 
 namespace ModulaFLibrary
 {
@@ -90,7 +91,8 @@ namespace ModulaFLibrary
 			// In an external call only the title is kept in each external module; all its other
 			// children are removed.
 			XmlNodeList nl = doc.SelectNodes("/it:modulafContent/it:module[@option='external']/*", nsmgr);
-			foreach (XmlNode node in nl) {
+			// Read whole before any removal, since the list may be filled as it is enumerated.
+			foreach (XmlNode node in nl.Cast<XmlNode>().ToArray()) {
 				//	boneの衛星モジュールがあれば取り除く
 				if (node.NamespaceURI != Namespace.MODF || node.LocalName != "title") {
 					node.ParentNode.RemoveChild(node);

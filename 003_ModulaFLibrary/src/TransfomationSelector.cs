@@ -36,7 +36,10 @@ namespace ModulaFLibrary
 		public static void Reset(string transformationPath, string transformationSelectorFile)
 		{
 			transformationPaths = Util.PathExtractor(transformationPath);
-			transformationCache.Clear();
+			lock (transformationCache)
+			{
+				transformationCache.Clear();
+			}
 			transformationSelectorInfos = TransfomationSelector.LoadTransformationSelectorFiles(Util.PathExtractor(transformationSelectorFile));
 		}
 
@@ -76,7 +79,10 @@ namespace ModulaFLibrary
 				Logger.Write("try to load " + compiledFilename);
 				cachedTransformation = new XslTransform();
 				cachedTransformation.Load(compiledFilename);
-				transformationCache[filename.ToLower()] = cachedTransformation;
+				lock (transformationCache)
+				{
+					transformationCache[filename.ToLower()] = cachedTransformation;
+				}
 			}
 			return cachedTransformation;
 		}

@@ -77,12 +77,16 @@ namespace ModulaFLibrary
 		}
 
 		/// <summary>
-		/// Removes from the first match up to and including the next '&amp;'; example:
-		/// "p?a=1&amp;b=2" with "a=" gives "p?b=2".
+		/// Removes from the first match that starts a parameter up to and including the next
+		/// '&amp;'; example: "p?a=1&amp;b=2" with "a=" gives "p?b=2".
 		/// </summary>
 		public static string RemoveUriParam(string uri, string paramNameWithEqual)
 		{
 			int pos = uri.IndexOf(paramNameWithEqual);
+			while (pos > 0 && uri[pos - 1] != '?' && uri[pos - 1] != '&')
+			{
+				pos = uri.IndexOf(paramNameWithEqual, pos + 1);
+			}
 			if (pos >= 0)
 			{
 			 	int endPos = pos;

@@ -15,6 +15,7 @@ namespace MagSite.Tests
 			Assert.Equal(200, page1.Status);
 			Assert.Contains("<h2>Long document</h2>", page1.Body);
 			Assert.Contains("Paragraph 01", page1.Body);
+			Assert.Contains("Refer one", page1.Body);
 			Assert.DoesNotContain("Paragraph 40", page1.Body);
 			Assert.Contains("mf_d=2", page1.Body);
 
