@@ -57,8 +57,10 @@ namespace MagSiteLib
                             using (Graphics g = Graphics.FromImage(image))
                             {
                                 g.Clear(Color.Black);
-                                Brush brush = new SolidBrush(Color.White);
-                                g.DrawString(text, font, brush, 0, 0);
+                                using (Brush brush = new SolidBrush(Color.White))
+                                {
+                                    g.DrawString(text, font, brush, 0, 0);
+                                }
                             }
 
                             image.Save(FileLayout.GetBitmapTextFilenamePng(text), ImageFormat.Png);

@@ -27,12 +27,18 @@ namespace MagSiteLib
 
 		public void Add(string itemID)
 		{
-			categoryItems.Add(itemID);
+			lock (this)
+			{
+				categoryItems.Add(itemID);
+			}
 		}
 
 		public void Remove(string itemID)
 		{
-			categoryItems.Remove(itemID);
+			lock (this)
+			{
+				categoryItems.Remove(itemID);
+			}
 		}
 
 		private void load()

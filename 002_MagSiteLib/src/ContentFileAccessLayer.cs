@@ -21,16 +21,18 @@ namespace MagSiteLib
         {
             get
             {
-                // The build is not under mySyncObject, so two threads may each build a dictionary
-                // and the last assignment wins.
-                if (dirs == null) {
-                    // Only directory names of at most four digits are kept, so "2015" becomes key
-                    // 2015 and any other name is skipped; an all-digit name always parses, so
-                    // int.Parse cannot throw here.
-                    dirs = FileLayout.GetNewContentDirectorys().Select(c => Path.GetFileName(c)).Where(
-                        c=>(c.Length <= 4 && c.All(ch=>ch>='0'&&ch<='9'))).Select(c => new ContentFileAccessLayerPerDirectory(int.Parse(c))).ToDictionary(c => c.Year); 
+                // Built and read under mySyncObject, so one dictionary is built and ClearCache
+                // cannot empty it between the build and the return.
+                lock (mySyncObject) {
+                    if (dirs == null) {
+                        // Only directory names of at most four digits are kept, so "2015" becomes key
+                        // 2015 and any other name is skipped; an all-digit name always parses, so
+                        // int.Parse cannot throw here.
+                        dirs = FileLayout.GetNewContentDirectorys().Select(c => Path.GetFileName(c)).Where(
+                            c=>(c.Length <= 4 && c.All(ch=>ch>='0'&&ch<='9'))).Select(c => new ContentFileAccessLayerPerDirectory(int.Parse(c))).ToDictionary(c => c.Year); 
+                    }
+                    return dirs;
                 }
-                return dirs;
             }
         }
         /// <summary>
@@ -138,7 +140,9 @@ namespace MagSiteLib
         /// </summary>
         public static void ClearCache()
         {
-            dirs = null;
+            lock (mySyncObject) {
+                dirs = null;
+            }
         }
 
     }

@@ -376,6 +376,7 @@ namespace MagSiteLib {
 		static DelayedUpdater() {
 			//	定時コールバック用
 			houseKeeperThread = new Thread(internalCallBack);
+			houseKeeperThread.IsBackground = true;
 			// The flag starts true and the semaphore starts with its slot free, so the thread
 			// begins cycling as soon as the class is first used.
 			isTimerActive = true;

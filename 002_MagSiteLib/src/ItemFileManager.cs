@@ -13,8 +13,8 @@ namespace MagSiteLib
 		#region プライベートメソッド
 		
 		/// <summary>
-		/// Swallows every exception, so a directory that can't be deleted stays in place and the
-		/// caller gets no signal. A missing directory is not an error.
+		/// A directory that can't be deleted throws to the caller. A missing directory is not an
+		/// error.
 		/// </summary>
 		private static	void	removeDirectoryIfExist(string directoryPath)
 		{
@@ -25,7 +25,7 @@ namespace MagSiteLib
 					Directory.Delete(directoryPath, true);
 				}
 			}
-			catch (Exception)
+			catch (DirectoryNotFoundException)
 			{
 			}
 		}

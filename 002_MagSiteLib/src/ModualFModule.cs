@@ -404,7 +404,8 @@ namespace MagSiteLib {
       // アクセス数に加算するのは、mf_dパラメータが設定されていないか、またはmf_dの値が１の時のみ
       // もっと言えば画像がアクセスしたり、ページ内のリンクを引っ張ってきたり印刷したりアクセス以外の何かのとの場合にアクセス数が増えなてなる
       // このコンテンツがアクセスランキング対象コンテンツでない場合もスルー
-      if((((NameValueCollection)paramList)["mf_d"] == null || int.Parse(((NameValueCollection)paramList)["mf_d"]) == 1) &&
+      int page;
+      if((((NameValueCollection)paramList)["mf_d"] == null || (int.TryParse(((NameValueCollection)paramList)["mf_d"], out page) && page == 1)) &&
         (((NameValueCollection)paramList)["HTTP_REFERER"] == null || ((NameValueCollection)paramList)["HTTP_REFERER"].IndexOf("Pic.aspx") < 0) &&
         !item.ItemID.IsAboutKeywordItemID() && !item.ItemID.IsCommonNoticeItemID()) {
         // The count is stamped with the current time. The page itself is rendered with today's

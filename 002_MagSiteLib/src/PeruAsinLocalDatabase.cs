@@ -17,12 +17,14 @@ namespace MagSiteLib
         private static Dictionary<string, string> dic = null;
 
         /// <summary>
-        /// Setting dic to null makes the next GetDocument call reread the file; this assignment
-        /// runs outside the lock.
+        /// Setting dic to null makes the next GetDocument call reread the file.
         /// </summary>
         public static void ClearCache()
         {
-            dic = null;
+            lock (sync)
+            {
+                dic = null;
+            }
         }
 
         public static System.Xml.XmlDocument GetDocument(string peruAsinCode)

@@ -110,9 +110,14 @@ namespace MagSiteLib
 		/// <returns>SectionDefの一覧</returns>
 		public static IEnumerable<FullKeyword> EnumerateKeywordsInSectionDefs() 
 		{
-			// NoKeyword is left out, since it is not a real section. The table is read without the
-			// lock here.
-			foreach (FullKeyword k in table.Keys)
+			// NoKeyword is left out, since it is not a real section. The keys are copied under the
+			// lock, so the caller's loop may change the table.
+			FullKeyword[] keys;
+			lock (typeof(SectionDefManager))
+			{
+				keys = table.Keys.ToArray();
+			}
+			foreach (FullKeyword k in keys)
 				if (!k.IsNoKeyword()) yield return k;
 		}
 
@@ -124,7 +129,10 @@ namespace MagSiteLib
 		public static SectionDef[] GetSectionDefs()
 		{
 			// Unlike the enumeration above, this includes NoKeyword.
-			return table.Values.ToArray();
+			lock (typeof(SectionDefManager))
+			{
+				return table.Values.ToArray();
+			}
 		}
 
 

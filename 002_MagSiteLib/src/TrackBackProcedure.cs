@@ -188,6 +188,7 @@ namespace MagSiteLib
             finally
             {
                 if (sendDestinationUrl != null)
+                lock (item)
                 {
                     if (trackBackIsSucceeded)
                     {

@@ -40,9 +40,10 @@ namespace MagSiteLib
 
         private static int parseInteger(NameValueCollection request, string name)
         {
-            if (request[name] != null && request[name].Length > 0)
+            int value;
+            if (request[name] != null && Int32.TryParse(request[name], out value))
             {
-                return Int32.Parse(request[name]);
+                return value;
             }
             return 0;
         }

@@ -36,9 +36,11 @@ namespace MagSiteLib
 
         private static byte[] loadBytesCommon(string uri)
         {
-            WebClient wc = new WebClient();
-            wc.Headers.Add("user-agent", "MagSite2 Version 0.31 (Alpha-Test)");
-            return wc.DownloadData(uri);
+            using (WebClient wc = new WebClient())
+            {
+                wc.Headers.Add("user-agent", "MagSite2 Version 0.31 (Alpha-Test)");
+                return wc.DownloadData(uri);
+            }
         }
 
         public static XElement loadXmlCommon(string uri)

@@ -1282,7 +1282,7 @@ namespace MagSiteLib
 									td2,
 									"http://www.amazon.co.jp/exec/obidos/ASIN/" 
 										+ peruAsinCode,
-									true);
+									false);
 
 							}
 						}

@@ -190,9 +190,10 @@ namespace ModulaFLibrary
 				divideResult = moduleDom;
 			} else {
 				if (oHttpCon.Request["mf_d"] != null) {
-					// mf_d is one-based in the URL; Int32.Parse throws on non-numeric input, and
-					// out-of-range values are reset to page one by Divide.
-					divideOrderz = Int32.Parse(oHttpCon.Request["mf_d"]) - 1;
+					// mf_d is one-based in the URL; a value that is not a number leaves page one,
+					// and out-of-range values are reset to page one by Divide.
+					int number;
+					if (Int32.TryParse(oHttpCon.Request["mf_d"], out number)) divideOrderz = number - 1;
 				}
 				if (transformationInfo.isModuleExternal) {
 					fixExternalModule(moduleDom);

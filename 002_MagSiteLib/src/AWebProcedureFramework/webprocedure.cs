@@ -31,7 +31,9 @@ namespace AWebProcedureFramework {
 		/// Webプロシージャ モジュールのリセット
 		/// </summary>
 		public static void Reset() {
-			itemTable.Clear();
+			lock (itemTable) {
+				itemTable.Clear();
+			}
 		}
 
 		/// <summary>
@@ -49,9 +51,11 @@ namespace AWebProcedureFramework {
 			// The item is registered on its first URL build so the procedure page can later map
 			// "target" back to it. A later item with the same ItemIDName does not replace the
 			// first one.
-			if (!itemTable.ContainsKey(item.ItemIDName)) {
-				itemTable.Add(item.ItemIDName, item);
-				if (defaultItem == null) defaultItem = item;
+			lock (itemTable) {
+				if (!itemTable.ContainsKey(item.ItemIDName)) {
+					itemTable.Add(item.ItemIDName, item);
+					if (defaultItem == null) defaultItem = item;
+				}
 			}
 
 			StringBuilder cmd = new StringBuilder();
