@@ -36,18 +36,19 @@ namespace MagSiteLib {
 			List<TKey> nonCacheKeyLst = new List<TKey>();
 
 			//	キーを舐めて、キャッシュに有るものはそこから取り、無いものは後でまとめて取得する。
-			lock (cache)
-			foreach (TKey key in keys) {
-				// Cached keys fill their slot right away. Uncached keys get a null placeholder and
-				// are fetched together in one getter call, in key order.
-				if (cache.ContainsKey(key)) {
-					//	キャッシュから取得
-					resultLst.Add(cache[key]);
-				} else {
-					//	仮想に埋める
-					resultLst.Add(null);
-					//	取得に行くキーのリストに登録する。(結果はここで得る）
-					nonCacheKeyLst.Add(key);
+			lock (cache) {
+				foreach (TKey key in keys) {
+					// Cached keys fill their slot right away. Uncached keys get a null placeholder and
+					// are fetched together in one getter call, in key order.
+					if (cache.ContainsKey(key)) {
+						//	キャッシュから取得
+						resultLst.Add(cache[key]);
+					} else {
+						//	仮想に埋める
+						resultLst.Add(null);
+						//	取得に行くキーのリストに登録する。(結果はここで得る）
+						nonCacheKeyLst.Add(key);
+					}
 				}
 			}
 			

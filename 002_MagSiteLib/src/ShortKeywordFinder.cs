@@ -80,12 +80,14 @@ namespace MagSiteLib
 			// Removing during the foreach is only possible because the method returns right after
 			// Remove. Throws if the keyword has no alias.
 			lock (typeof(ShortKeywordFinder))
-			foreach (string k in table.Keys)
 			{
-				if (table[k] == fullkeyword)
+				foreach (string k in table.Keys)
 				{
-					table.Remove(k);
-					return;
+					if (table[k] == fullkeyword)
+					{
+						table.Remove(k);
+						return;
+					}
 				}
 			}
 			throw new ApplicationException("ShortKeywordFinderに存在しないキーワードの削除がリクエストされ巻いた。");

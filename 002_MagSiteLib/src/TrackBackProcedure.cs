@@ -188,17 +188,19 @@ namespace MagSiteLib
             finally
             {
                 if (sendDestinationUrl != null)
-                lock (item)
                 {
-                    if (trackBackIsSucceeded)
+                    lock (item)
                     {
-                        item.MoveProcessingTrackBackUrlToAlreadySent(sendDestinationUrl);
-                        item.Update();
-                    }
-                    else
-                    {
-                        item.MoveProcessingTrackBackUrlToPending(sendDestinationUrl);
-                        item.Update();
+                        if (trackBackIsSucceeded)
+                        {
+                            item.MoveProcessingTrackBackUrlToAlreadySent(sendDestinationUrl);
+                            item.Update();
+                        }
+                        else
+                        {
+                            item.MoveProcessingTrackBackUrlToPending(sendDestinationUrl);
+                            item.Update();
+                        }
                     }
                 }
             }
