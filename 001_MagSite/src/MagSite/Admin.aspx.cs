@@ -53,8 +53,6 @@ namespace MagSite
 				}
 
 				foreach (ItemID id in list) {
-					DateTime date1 = id.GetDateOnly();
-
 					var item = GeneralContentsHandler.GetItem(id);
 
 					using (NhTr tr = table.CreateTr()) {
@@ -62,7 +60,7 @@ namespace MagSite
 							if (id.IsDraftItemID())
 								td.WriteText(DraftManager.GetItemTimeStamp(id).ToString("yyyy年MM月dd日"));
 							else
-								td.WriteText(date1.ToString("yyyy年MM月dd日"));
+								td.WriteText(id.GetDateOnly().ToString("yyyy年MM月dd日"));
 						using (NhTdInline td = tr.CreateTdInline())
 							if (id.IsDraftItemID()) {
 								// A draft may have a blank or whitespace-only title; a placeholder
@@ -108,13 +106,12 @@ namespace MagSite
 		}
 
 		private void writeContentsList(FullKeyword keyword, NhQuickDocument doc) {
-			var menum = ContentFileAccessLayer.EnumerateContentEntries(keyword);
-			var r = from c in menum select c.ID;
+			var r = from c in ContentFileAccessLayer.EnumerateContentEntries(keyword) select c.ID;
 			// The enumeration is lazy, so this probe reads the first entry once and the listing
 			// below enumerates again from the start. An empty enumeration yields a default ID
 			// whose inner ID is null, which is taken to mean "no published content", and the
 			// section heading is then left out entirely.
-			if ((object) r.FirstOrDefault().ID == null)
+			if (r.FirstOrDefault().ID == null)
 				return;
 
 			writeContentsListSub(keyword, doc, r, "このキーワードのコンテンツ一覧");

@@ -359,17 +359,17 @@ namespace MagSite
 				if (bodyType == EBodyType.MAG_ML)
 				{
 					var fileInfos = new MagAttachedFileInformations(handlingItemID, item.AttachedFiles);
-					var magmlInCleaFunc = new MagML();
+					var mag = new MagML();
 					// The extra true argument is passed only for the preview; the save path in
 					// updateItemWithoutAttachedFiles compiles without it.
-					magmlInCleaFunc.Compile(body, fileInfos, false, true);
-					body = magmlInCleaFunc.RenderedBody;
+					mag.Compile(body, fileInfos, false, true);
+					body = mag.RenderedBody;
 					bodyType = EBodyType.XML;
 					// A MagML error still produces a preview, but false is returned, so
 					// ButtonWrite_Click refuses to publish.
-					noErrorYet = !magmlInCleaFunc.EncountedError;
+					noErrorYet = !mag.EncountedError;
 
-					if (magmlInCleaFunc.EncountedError)
+					if (mag.EncountedError)
 					{
 						setErrorMessage("MagMLの記述エラーが検出されました。このコンテンツを書き込むことはできません。");
 					}
@@ -1315,10 +1315,10 @@ namespace MagSite
             }
 
 			var sb = new StringBuilder();
-			int CurrentPage=1;
-			// When this box cannot be parsed, TryParse leaves CurrentPage at 0, not 1.
-			int.TryParse(TextBoxValueCommerceSeachPage.Text, out CurrentPage); // ページ移動はjavascriptに移譲する式にした
-			buildSearchNavigation(sb, ValueCommerceLib.totalPages, CurrentPage,"ValueCommerce");
+			int currentPage=1;
+			// When this box cannot be parsed, TryParse leaves currentPage at 0, not 1.
+			int.TryParse(TextBoxValueCommerceSeachPage.Text, out currentPage); // ページ移動はjavascriptに移譲する式にした
+			buildSearchNavigation(sb, ValueCommerceLib.totalPages, currentPage,"ValueCommerce");
 
 			if(ValueCommerceLib.ErrorMessage!=null)
 				sb.Append("<p>"+HttpUtility.HtmlEncode(ValueCommerceLib.ErrorMessage)+"</p>");
@@ -1349,7 +1349,7 @@ namespace MagSite
 			}
 
 			sb.Append("</table>");
-			buildSearchNavigation(sb, ValueCommerceLib.totalPages, CurrentPage,"ValueCommerce");
+			buildSearchNavigation(sb, ValueCommerceLib.totalPages, currentPage,"ValueCommerce");
 
 			sb.AppendFormat("<p>TotalResults: {0} TotalPages: {1}</p>", ValueCommerceLib.totalResults, ValueCommerceLib.totalPages);
 
@@ -1378,10 +1378,8 @@ namespace MagSite
 			XElement doc;
 			try
 			{
-				XElement doc1 = ValueCommerceLib.loadXmlCommon(QueryPeruAsin.CreateUriOfItemSearch(DropDownListPeruSearchIndex.Text, keywords, title, page, associateId));
-				if (doc1 == null) return;
-
-				doc = doc1;
+				doc = ValueCommerceLib.loadXmlCommon(QueryPeruAsin.CreateUriOfItemSearch(DropDownListPeruSearchIndex.Text, keywords, title, page, associateId));
+				if (doc == null) return;
 			}
 			catch (Exception e)
 			{
@@ -1408,22 +1406,20 @@ namespace MagSite
 	    		sb.AppendFormat("<p>Error: {0}</p>", HttpUtility.HtmlEncode(doc.Descendants(peru + "Message").ToArray()[0].Value));
 	    	}
 
-			var totalResults = from item in doc.Descendants(peru + "TotalResults")
+			var totalResultsValues = from item in doc.Descendants(peru + "TotalResults")
 										 select int.Parse(item.Value);
-			var totalResults2 = 0;
+			var totalResults = 0;
 			// When several TotalResults or TotalPages elements appear, the last one wins. When
 			// none appear, the defaults 0 and 1 are used.
-			foreach (int each in totalResults) totalResults2 = each;
+			foreach (int each in totalResultsValues) totalResults = each;
 
-			var totalPages = from item in doc.Descendants(peru + "TotalPages")
+			var totalPagesValues = from item in doc.Descendants(peru + "TotalPages")
 									   select int.Parse(item.Value);
-			var totalPages2 = 1;
-			foreach (int each in totalPages) totalPages2 = each;
-
-			var currentPage = page;
+			var totalPages = 1;
+			foreach (int each in totalPagesValues) totalPages = each;
 					
 			
-			buildSearchNavigation(sb, totalPages2, currentPage,"Peru" );
+			buildSearchNavigation(sb, totalPages, page,"Peru" );
 			sb.Append("<table style='width: 95%'><tr><th>GRP</th><th>asin</th><th>title</th><th>MagML</th><th>picture</th></tr>");
 			foreach (var i in items)
 			{
@@ -1439,9 +1435,9 @@ namespace MagSite
 			}
 
 			sb.Append("</table>");
-			buildSearchNavigation(sb, totalPages2, currentPage,"Peru" );
+			buildSearchNavigation(sb, totalPages, page,"Peru" );
 
-			sb.AppendFormat("<p>TotalResults: {0} TotalPages: {1}</p>", totalResults2, totalPages2);
+			sb.AppendFormat("<p>TotalResults: {0} TotalPages: {1}</p>", totalResults, totalPages);
 
 			LabelPreview.Text = sb.ToString();
 		}

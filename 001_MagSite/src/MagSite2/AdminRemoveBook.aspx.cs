@@ -58,7 +58,7 @@ namespace MagSite2
             foreach (DateTime itm in bookDates)
             {
                 string asin = MagSiteLib.BookInfo.Load(root, itm).Asin;
-                XmlDocument doc = MagSiteLib.WriteLib.peruAsinItemCache.GetAsinItem(asin, DateTime.Now, sectionDef, MagSiteLib.SectionDefManager.GetSectionDef(root).PeruAssociateID).PeruDocument;
+                XmlDocument doc = MagSiteLib.WriteLib.peruAsinItemCache.GetAsinItem(asin, DateTime.Now, sectionDef, sectionDef.PeruAssociateID).PeruDocument;
                 XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
                 ns.AddNamespace("peru", "http://webservices.amazon.com/AWSECommerceService/2011-08-01");
                 XmlNode titleNode = doc.SelectSingleNode("//peru:Title", ns);
