@@ -452,7 +452,7 @@ namespace MagSite
 					mag.Compile(item.Body, fileInfos, false);
 					item.RenderedBody = mag.RenderedBody;
 					item.RenderedDate = DateTime.Now;
-					item.RendererName = "MagML Renderer 0.01 (MagSite1 0.31)";
+					item.RendererName = MagML.RendererName;
 					item.ChileEmbeddedIDs.Clear();
 					item.ChileRepresentISs.Clear();
 
@@ -966,7 +966,7 @@ namespace MagSite
 			body.Append("\r\n");
 			body.Append("完全な内容は添付ファイルの通りです。\r\n");
 			body.Append("\r\n");
-			body.Append("Powered by MagSite2 Version 0.31 (Alpha-Test)");
+			body.Append(MagSiteLib.Version.PoweredByFullName);
 			body.Append("\r\n");
 
 			ArrayList filenames = new ArrayList();
@@ -1029,7 +1029,7 @@ namespace MagSite
 			body.Append("\r\n");
 			body.Append("\r\n");
 			body.Append("-- \r\n");
-			body.Append("Powered by MagSite2 Version 0.31 (Alpha-Test)");
+			body.Append(MagSiteLib.Version.PoweredByFullName);
 			body.Append("\r\n");
 
 			MailSender.Send(sectionDef.AutoReportMailAddress, sectionDef.AdminstratorMailAddress, "自動通知『" + TextBoxTitle.Text + "』", body.ToString(), new string[0],sectionDef);

@@ -99,7 +99,7 @@ namespace MagSite
 				i += count;
 			}
 			body_sb.Append("\r\n");
-			body_sb.Append("Powered by MagSite2 Version 0.31 (Alpha-Test)");
+			body_sb.Append(MagSiteLib.Version.PoweredByFullName);
 			body_sb.Append("\r\n");
 			
 			//メール送信
@@ -175,7 +175,7 @@ namespace MagSite
 		private bool isSpam(ItemID itemID, string url)
 		{
 			WebClient wc = new WebClient();
-			wc.Headers.Add("user-agent","MagSite2 Version 0.31 (Alpha-Test)");
+			wc.Headers.Add("user-agent",MagSiteLib.Version.FullName);
 			bool spam_detected = false;
 			Uri target;
 			if(!Uri.TryCreate(url, UriKind.Absolute, out target) ||
