@@ -8,7 +8,7 @@ namespace MagSiteLib
 {
 	public static class ChileManager
 	{
-		private static AnyCache<string, OpenBDRecord> openBDChache = new AnyCache<string, OpenBDRecord>(
+		private static AnyCache<string, OpenBDRecord> openBDCache = new AnyCache<string, OpenBDRecord>(
 			(ids) => { return OpenBD.Query(ids); }
 		);
 
@@ -25,15 +25,15 @@ namespace MagSiteLib
 				{
 					if (ids[i].Id.Contains<char>(','))
 					{
-						string[] auips = ids[i].Id.Split(',');
-						if(auips.Length < 2)
+						string[] codes = ids[i].Id.Split(',');
+						if(codes.Length < 2)
 						{
 							records[i].IdType.ChileType = ChileTypes.NoType;
 							continue;
 						}
 						records[i].IdType.ChileType = ChileTypes.ValueCommerce;
-						records[i].IdType.EcCode = auips[0];
-						records[i].IdType.Id = auips[1];
+						records[i].IdType.EcCode = codes[0];
+						records[i].IdType.Id = codes[1];
 						continue;
 					}
 
@@ -144,8 +144,8 @@ namespace MagSiteLib
 
 					for (int i = 0; i < acceptPeruElementNames.Length; i++)
 					{
-						string peruEtelem = acceptPeruElementNames[i];
-						foreach (XmlNode node in paitem.PeruDocument.SelectNodes("//" + peruEtelem, ns))
+						string elementName = acceptPeruElementNames[i];
+						foreach (XmlNode node in paitem.PeruDocument.SelectNodes("//" + elementName, ns))
 						{
 							if (string.IsNullOrWhiteSpace(node.InnerText))
 							{
@@ -254,7 +254,7 @@ namespace MagSiteLib
 		/// </summary>
 		private static void bdGetter(ChileRecord[] records)
 		{
-			OpenBDRecord[] bds = openBDChache.GetItem(records.Where(c => c.IdType.ChileType == ChileTypes.Isbn).Select(c => c.IdType.Id).Distinct())
+			OpenBDRecord[] bds = openBDCache.GetItem(records.Where(c => c.IdType.ChileType == ChileTypes.Isbn).Select(c => c.IdType.Id).Distinct())
 				.Where(c => c != null).Select(c =>
 				{
 					// openBDは13桁でCallするので、10桁のIdが渡ってくるとISBN13が戻り値に帰ってくる。

@@ -181,13 +181,13 @@ namespace MagSiteLib
 
                 // Counts for the full keyword and each shorter prefix down to zero parts, so with
                 // three parts lengths 3, 2, 1 and 0 are each counted once.
-                int ii = kw.Keywords.Length;
+                int length = kw.Keywords.Length;
 
                 do
                 {
                     // catの場合でもカテゴリランキングに登録する
-                    string[] result = new string[ii];
-                    for (int i = 0; i < ii; i++)
+                    string[] result = new string[length];
+                    for (int i = 0; i < length; i++)
                     {
                         result[i] = kw.Keywords[i];
                     }
@@ -197,8 +197,8 @@ namespace MagSiteLib
                     if(shouldHandle)
                         getIt(keyword).GetAccessRanking(roundedDay).CountUp(id,increase);
 
-                    ii--;
-                } while (ii >= 0);
+                    length--;
+                } while (length >= 0);
             }
         }
         /// <summary>

@@ -145,11 +145,11 @@ namespace MagSiteLib {
 			//	日付解釈してから置換時刻になっていたら後始末を行う
 			foreach (string filename in tmpFiles) {
 				//	日付解釈してから置換時刻になっていたら後始末を行う
-				string file18 = Path.GetFileNameWithoutExtension(filename);
+				string name = Path.GetFileNameWithoutExtension(filename);
 
-				if (!MayStartsWithDateTime(file18)) continue;
+				if (!MayStartsWithDateTime(name)) continue;
 
-				string dateString = file18.Substring(0, myDateTimeFormatString.Length);
+				string dateString = name.Substring(0, myDateTimeFormatString.Length);
 
 				// A file is handled when its stamp is at or before three days before now. For
 				// example, with now at 12:00 on day 10, a file stamped 12:00 on day 7 is included.

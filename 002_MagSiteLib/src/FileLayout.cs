@@ -174,7 +174,7 @@ namespace MagSiteLib
 			return Path.Combine(dir("book", kw.EncodedKeyword, year.ToString("0000")), "*.xml");
 		}
 
-		public static string GetPenuAsinDatabaseFileName()
+		public static string GetPeruAsinDatabaseFileName()
 		{
 			return Path.Combine(dir(), "peruasin.txt");
 		}

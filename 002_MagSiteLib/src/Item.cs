@@ -71,7 +71,7 @@ namespace MagSiteLib
 		private readonly List<AttachedFile> attachedFiles = new List<AttachedFile>();
 		private readonly ChileCollection chileDirectIDs = new ChileCollection();
 		private readonly ChileCollection chileEmbeddedIDs = new ChileCollection();
-		private readonly ChileCollection chileRepresentISs = new ChileCollection();
+		private readonly ChileCollection chileRepresentIDs = new ChileCollection();
 		private readonly List<string> categoryNames = new List<string>();
 		private readonly ArrayList waitingTrackBackUrls = new ArrayList();
 		private readonly ArrayList processingTrackBackUrls = new ArrayList();
@@ -123,7 +123,7 @@ namespace MagSiteLib
 			foreach (AttachedFile f in template.attachedFiles) attachedFiles.Add((AttachedFile)f.Clone());
 			chileDirectIDs.AddRange(template.chileDirectIDs);
 			chileEmbeddedIDs.AddRange(template.chileEmbeddedIDs);
-			chileRepresentISs.AddRange(template.chileRepresentISs);
+			chileRepresentIDs.AddRange(template.chileRepresentIDs);
 			categoryNames.AddRange(template.categoryNames);
 			waitingTrackBackUrls.AddRange(template.waitingTrackBackUrls);
 			processingTrackBackUrls.AddRange(template.processingTrackBackUrls);
@@ -149,7 +149,7 @@ namespace MagSiteLib
 
 		public ChileCollection ChileDirectIDs { get { return chileDirectIDs; } }
 		public ChileCollection ChileEmbeddedIDs { get { return chileEmbeddedIDs; } }
-		public ChileCollection ChileRepresentISs { get { return chileRepresentISs; } }
+		public ChileCollection ChileRepresentIDs { get { return chileRepresentIDs; } }
 
 		/// <summary>
 		/// 代表、埋め込み、直接指定の順に、重複を除いたもの
@@ -159,7 +159,7 @@ namespace MagSiteLib
 			get
 			{
 				ChileCollection all = new ChileCollection();
-				foreach (ChileCollection c in new ChileCollection[] { chileRepresentISs, chileEmbeddedIDs, chileDirectIDs })
+				foreach (ChileCollection c in new ChileCollection[] { chileRepresentIDs, chileEmbeddedIDs, chileDirectIDs })
 					foreach (string id in c)
 						if (!all.Contains(id)) all.Add(id);
 				return all;
@@ -282,7 +282,7 @@ namespace MagSiteLib
 			}
 			writeList(writer, "chileDirectID", chileDirectIDs);
 			writeList(writer, "chileEmbeddedID", chileEmbeddedIDs);
-			writeList(writer, "chileRepresentID", chileRepresentISs);
+			writeList(writer, "chileRepresentID", chileRepresentIDs);
 			writeList(writer, "category", categoryNames);
 			writeList(writer, "waitingTrackBack", waitingTrackBackUrls);
 			writeList(writer, "processingTrackBack", processingTrackBackUrls);
@@ -341,7 +341,7 @@ namespace MagSiteLib
 			}
 			readList(doc, "chileDirectID", chileDirectIDs);
 			readList(doc, "chileEmbeddedID", chileEmbeddedIDs);
-			readList(doc, "chileRepresentID", chileRepresentISs);
+			readList(doc, "chileRepresentID", chileRepresentIDs);
 			readList(doc, "category", categoryNames);
 			readList(doc, "waitingTrackBack", waitingTrackBackUrls);
 			readList(doc, "processingTrackBack", processingTrackBackUrls);

@@ -159,7 +159,7 @@ namespace MagSiteLib
 				// **ディレクトリが存在しなくとも例外をスローすることはない**
 
 				bool isAttachedOK = false;
-				bool isRiszeOK = false;
+				bool isResizeOK = false;
 
 				// 記事付属ファイル
 				string srcAttachedDir = FileLayout.GetAttachedDirectoryNameWithoutMkDir(srcItemID);
@@ -182,7 +182,7 @@ namespace MagSiteLib
 
 				if (Directory.Exists(srcResizeDir))
 				{
-					isRiszeOK = true;
+					isResizeOK = true;
 
 					removeDirectoryIfExist(bakResizeDir);			// 古いバックアップ削除
 				}
@@ -201,7 +201,7 @@ namespace MagSiteLib
 					AlternativeDirectory.Move(srcAttachedDir, dstAttachedDir);
 				}
 
-				if (isRiszeOK == true)
+				if (isResizeOK)
 				{
 					// 移動
 					if (Directory.Exists(dstResizeDir))

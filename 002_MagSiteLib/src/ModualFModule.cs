@@ -128,13 +128,13 @@ namespace MagSiteLib {
             writer.WriteElementString("description", "http://www.sellavio.co.jp/xmlns/modulaf/interim", file.Name);
 
             if(isBitmap) {
-              var widthes = ResizeManager.GetResizeWidths();
+              var widths = ResizeManager.GetResizeWidths();
               writer.WriteStartElement("thumbNailUri", "http://www.sellavio.co.jp/xmlns/modulaf/interim");
               {
                 // The thumbnail uses the first resize width only when the picture is wider than
                 // that width. Otherwise it uses index 0. Note that the value passed here is a
                 // width, not a position in the widths array.
-                int resizeIndex = file.PixelSize.Width > widthes[0] ? widthes[0] : 0;
+                int resizeIndex = file.PixelSize.Width > widths[0] ? widths[0] : 0;
                 string uri = WriteLib.CreateAttachedFileURI(itemID, file.FileName, resizeIndex);
                 writer.WriteString(uri);
               }
@@ -147,13 +147,13 @@ namespace MagSiteLib {
                 // fractions are dropped. The loop stops at the first width that is not smaller, so
                 // the list must be in ascending order. After the loop, i is the position for the
                 // full-size element, so the suggested index can also point at the original size.
-                int suggestedIndex = WriteLib.SuggestedPictureIndex(file.PixelSize.Width, widthes);
+                int suggestedIndex = WriteLib.SuggestedPictureIndex(file.PixelSize.Width, widths);
                 int i = 0;
-                for(; i < widthes.Length; i++) {
-                  if(widthes[i] < file.PixelSize.Width) {
+                for(; i < widths.Length; i++) {
+                  if(widths[i] < file.PixelSize.Width) {
                     // Integer division by the picture width; a width of zero reaches this line
                     // only if a resize width is negative.
-                    writeSizeElement(writer, widthes[i], file.PixelSize.Height * widthes[i] / file.PixelSize.Width, suggestedIndex == i);
+                    writeSizeElement(writer, widths[i], file.PixelSize.Height * widths[i] / file.PixelSize.Width, suggestedIndex == i);
                   } else {
                     break;
                   }
@@ -411,8 +411,7 @@ namespace MagSiteLib {
         // The count is stamped with the current time. The page itself is rendered with today's
         // date taken at entry, so the recent-access figure shown may or may not include this
         // visit.
-        DateTime today2 = System.DateTime.Now;
-        ContentAccessRanking.AppendAccessedDate(item.ItemID, today2, 1);
+        ContentAccessRanking.AppendAccessedDate(item.ItemID, System.DateTime.Now, 1);
       }
 
       return contentMainCommon(writer, item, today);
@@ -559,8 +558,8 @@ namespace MagSiteLib {
         // the list, even if later ones would pass. With newContentsItems = 9, positions 0 to 9 are
         // always taken, so up to ten old entries can appear. Any entry past that appears only
         // while the run of recent ones is unbroken.
-        var filterdQuery = query.Select((c, index) => new { c, index }).TakeWhile(x => x.c.ID.GetDateTime() >= today.Subtract(TwoDaySpan) || x.index <= ModualFModule.newContentsItems);
-        foreach(var entryDef in filterdQuery) {
+        var filteredQuery = query.Select((c, index) => new { c, index }).TakeWhile(x => x.c.ID.GetDateTime() >= today.Subtract(TwoDaySpan) || x.index <= ModualFModule.newContentsItems);
+        foreach(var entryDef in filteredQuery) {
           DateTime dateTime = entryDef.c.ID.GetDateTime();
           Item item = entryDef.c.Item;
 
@@ -608,8 +607,8 @@ namespace MagSiteLib {
       System.Collections.ArrayList referedCandidates = new System.Collections.ArrayList();
 
       ItemID referedItemID = URIQueryParser.ParseIDIncludingAboutKeywordID((NameValueCollection)paramList);
-      Item refereItem = ContentFileAccessLayer.GetItem(referedItemID);
-      string[] categoryNames = refereItem.GetCategoryNames();
+      Item referedItem = ContentFileAccessLayer.GetItem(referedItemID);
+      string[] categoryNames = referedItem.GetCategoryNames();
 
       foreach(string categoryName in categoryNames) {
         Category category = CategoryManager.OnlyOneCache.GetCategory(categoryName);
@@ -617,7 +616,7 @@ namespace MagSiteLib {
         foreach(string itemString in categoryItemStrings) {
           // Skips IDs starting with "000", the referring item itself, and duplicates, since a
           // candidate may come from several categories. The final list is sorted by ID string.
-          if(!itemString.StartsWith("000") && itemString != refereItem.ItemID.ID && !referedCandidates.Contains(itemString)) {
+          if(!itemString.StartsWith("000") && itemString != referedItem.ItemID.ID && !referedCandidates.Contains(itemString)) {
             referedCandidates.Add(itemString);
           }
         }
@@ -645,9 +644,9 @@ namespace MagSiteLib {
             long totalAccess = ContentAccessRanking.GetTotalAccess(item.ItemID);
             long recentlyAccessCount = ContentAccessRanking.GetAccessRanking(item.Keyword, today).GetCount(item.ItemID);
 
-            writeItem(writer, item, -1, totalAccess, recentlyAccessCount, refereItem.Keyword);
+            writeItem(writer, item, -1, totalAccess, recentlyAccessCount, referedItem.Keyword);
           } else {
-            writeItem(writer, item, -1, -1, -1, refereItem.Keyword);
+            writeItem(writer, item, -1, -1, -1, referedItem.Keyword);
           }
         }
       } finally {
@@ -1005,7 +1004,7 @@ namespace MagSiteLib {
       var commonNotifyID = ContentFileAccessLayer.GetCommonNotifyID(item.Keyword);
       var commonNotifyItem = ContentFileAccessLayer.GetItem(commonNotifyID);
 
-      if((item.ChileDirectIDs.Count > 0 || item.ChileRepresentISs.Count > 0 || item.ChileEmbeddedIDs.Count > 0) || (commonNotifyItem.ChileDirectIDs.Count > 0 || commonNotifyItem.ChileRepresentISs.Count > 0 || commonNotifyItem.ChileEmbeddedIDs.Count > 0)) {
+      if((item.ChileDirectIDs.Count > 0 || item.ChileRepresentIDs.Count > 0 || item.ChileEmbeddedIDs.Count > 0) || (commonNotifyItem.ChileDirectIDs.Count > 0 || commonNotifyItem.ChileRepresentIDs.Count > 0 || commonNotifyItem.ChileEmbeddedIDs.Count > 0)) {
         writer.WriteStartElement("shortPeruList", "http://www.sellavio.co.jp/xmlns/modulaf/interim");
 
         List<string> mainPeruAsinList = new List<string>();
@@ -1014,20 +1013,20 @@ namespace MagSiteLib {
         // The item's own codes come first, in the order represented, embedded, direct, with
         // duplicates removed. Common-notice codes are listed separately and exclude any code
         // already in the item's list, so each code is written once.
-        Item.ChileCollection[] chiles = new Item.ChileCollection[] { item.ChileRepresentISs, item.ChileEmbeddedIDs, item.ChileDirectIDs };
-        Item.ChileCollection[] common_chiles = new Item.ChileCollection[] { commonNotifyItem.ChileRepresentISs, commonNotifyItem.ChileEmbeddedIDs, commonNotifyItem.ChileDirectIDs };
+        Item.ChileCollection[] chiles = new Item.ChileCollection[] { item.ChileRepresentIDs, item.ChileEmbeddedIDs, item.ChileDirectIDs };
+        Item.ChileCollection[] common_chiles = new Item.ChileCollection[] { commonNotifyItem.ChileRepresentIDs, commonNotifyItem.ChileEmbeddedIDs, commonNotifyItem.ChileDirectIDs };
 
-        foreach(var chiles1 in chiles)
-          foreach(string chile2 in chiles1) {
-            if(!mainPeruAsinList.Contains(chile2)) {
-              mainPeruAsinList.Add(chile2);
+        foreach(var collection in chiles)
+          foreach(string code in collection) {
+            if(!mainPeruAsinList.Contains(code)) {
+              mainPeruAsinList.Add(code);
             }
           }
 
-        foreach(var chiles1 in common_chiles)
-          foreach(string chile2 in chiles1) {
-            if(!mainPeruAsinList.Contains(chile2) && !commonNotifyPeruAsinList.Contains(chile2)) {
-              commonNotifyPeruAsinList.Add(chile2);
+        foreach(var collection in common_chiles)
+          foreach(string code in collection) {
+            if(!mainPeruAsinList.Contains(code) && !commonNotifyPeruAsinList.Contains(code)) {
+              commonNotifyPeruAsinList.Add(code);
             }
           }
 
@@ -1049,8 +1048,8 @@ namespace MagSiteLib {
       var commonNotifyID = ContentFileAccessLayer.GetCommonNotifyID(item.Keyword);
       var commonNotifyItem = ContentFileAccessLayer.GetItem(commonNotifyID);
 
-      if((item.ChileDirectIDs.Count > 0 || item.ChileRepresentISs.Count > 0 || item.ChileEmbeddedIDs.Count > 0) || (commonNotifyItem.ChileDirectIDs.Count > 0 || commonNotifyItem.ChileRepresentISs.Count > 0 || commonNotifyItem.ChileEmbeddedIDs.Count > 0)) {
-        var chiles = item.ChileRepresentISs.OfType<string>().Concat(item.ChileEmbeddedIDs.OfType<string>()).Concat(item.ChileDirectIDs.OfType<string>()).Concat(commonNotifyItem.ChileRepresentISs.OfType<string>()).Concat(commonNotifyItem.ChileEmbeddedIDs.OfType<string>()).Concat(commonNotifyItem.ChileDirectIDs.OfType<string>()).Distinct();
+      if((item.ChileDirectIDs.Count > 0 || item.ChileRepresentIDs.Count > 0 || item.ChileEmbeddedIDs.Count > 0) || (commonNotifyItem.ChileDirectIDs.Count > 0 || commonNotifyItem.ChileRepresentIDs.Count > 0 || commonNotifyItem.ChileEmbeddedIDs.Count > 0)) {
+        var chiles = item.ChileRepresentIDs.OfType<string>().Concat(item.ChileEmbeddedIDs.OfType<string>()).Concat(item.ChileDirectIDs.OfType<string>()).Concat(commonNotifyItem.ChileRepresentIDs.OfType<string>()).Concat(commonNotifyItem.ChileEmbeddedIDs.OfType<string>()).Concat(commonNotifyItem.ChileDirectIDs.OfType<string>()).Distinct();
         var chileIds = chiles.Select(c => new ChileId() { ChileType = ChileTypes.AutoDetect, Id = c });
         var chileRecords = ChileManager.GetInfo(chileIds.ToArray(), item.Keyword);
 

@@ -36,7 +36,7 @@ namespace MagSiteLib
 
                 if (dic == null)
                 {
-                    string peruAsinFileName = FileLayout.GetPenuAsinDatabaseFileName();
+                    string peruAsinFileName = FileLayout.GetPeruAsinDatabaseFileName();
                     string txt = "";
                     // A missing file leaves txt empty, so the cache becomes an empty dictionary
                     // and every code returns an empty document.

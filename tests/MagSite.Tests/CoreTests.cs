@@ -103,7 +103,7 @@ namespace MagSite.Tests
 			item.AddAttahedFile(2, "doc.txt", "文書", Size.Empty, false);
 			item.ChileDirectIDs.Add("4101010013");
 			item.ChileEmbeddedIDs.Add("B000000001");
-			item.ChileRepresentISs.Add("0huwu,X1");
+			item.ChileRepresentIDs.Add("0huwu,X1");
 			item.SetCategoryNames(new ArrayList { "cat", "asin-4101010013" });
 			item.AddWaitingTrackBackUrl("http://a/tb");
 			item.AddWaitingTrackBackUrl("http://b/tb");
@@ -134,7 +134,7 @@ namespace MagSite.Tests
 			Assert.Throws<InvalidOperationException>(() => Item.AttachedFile.ParseNumber("no number"));
 			Assert.Equal(new[] { "4101010013" }, loaded.ChileDirectIDs);
 			Assert.Equal(new[] { "B000000001" }, loaded.ChileEmbeddedIDs);
-			Assert.Equal(new[] { "0huwu,X1" }, loaded.ChileRepresentISs);
+			Assert.Equal(new[] { "0huwu,X1" }, loaded.ChileRepresentIDs);
 			Assert.Equal(new[] { "0huwu,X1", "B000000001", "4101010013" }, loaded.AllChileIDs);
 			Assert.Equal(new[] { "cat", "asin-4101010013" }, loaded.GetCategoryNames());
 			Assert.Equal(new[] { "http://a/tb" }, loaded.GetWaitingTrackBackUrls().Cast<string>());

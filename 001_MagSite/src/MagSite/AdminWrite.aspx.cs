@@ -454,10 +454,10 @@ namespace MagSite
 					item.RenderedDate = DateTime.Now;
 					item.RendererName = MagML.RendererName;
 					item.ChileEmbeddedIDs.Clear();
-					item.ChileRepresentISs.Clear();
+					item.ChileRepresentIDs.Clear();
 
 					foreach (string s in mag.EmbeddedAsins) item.ChileEmbeddedIDs.Add(MagSiteLib.Isbn.ConvertTo10(s));
-					foreach (string s in mag.RepresentAsins) item.ChileRepresentISs.Add(MagSiteLib.Isbn.ConvertTo10(s));
+					foreach (string s in mag.RepresentAsins) item.ChileRepresentIDs.Add(MagSiteLib.Isbn.ConvertTo10(s));
 					item.SetCategoryNames(WriteLib.CreateCategoryFullList(item, mag.Categories));
 
 					updateAdditionalTitle(item);
@@ -469,7 +469,7 @@ namespace MagSite
 					item.RenderedDate = DateTime.MinValue;
 					item.RendererName = "";
 					item.ChileEmbeddedIDs.Clear();
-					item.ChileRepresentISs.Clear();
+					item.ChileRepresentIDs.Clear();
 					item.SetCategoryNames(WriteLib.CreateCategoryFullList(item, new ArrayList()));
 				}
 				textboxWaitingTrackBacksIntoItem(item);

@@ -14,7 +14,7 @@ namespace MagSite2
             // On postback, the submitted edits are kept instead of being reloaded from disk.
             if (IsPostBack)
                 return;
-            string fn = FileLayout.GetPenuAsinDatabaseFileName();
+            string fn = FileLayout.GetPeruAsinDatabaseFileName();
             string text = "";
             // If the file is missing, the page starts with an empty list.
             if (File.Exists(fn))
@@ -68,7 +68,7 @@ namespace MagSite2
         {
             if (!validate())
                 return;
-            string fn = FileLayout.GetPenuAsinDatabaseFileName();
+            string fn = FileLayout.GetPeruAsinDatabaseFileName();
             // The text is trimmed before saving, so leading and trailing blank lines are not
             // stored.
             File.WriteAllText(fn, TextBoxEdit.Text.Trim());
