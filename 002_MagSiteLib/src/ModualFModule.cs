@@ -251,12 +251,12 @@ namespace MagSiteLib {
       writer.WriteStartElement("body", "http://www.sellavio.co.jp/xmlns/modulaf/interim");
 
       writer.WriteStartElement("p", "http://www.w3.org/1999/xhtml");
-      writer.WriteString("Powered by ");
+      writer.WriteString(Version.PoweredBy);
       writer.WriteStartElement("a", "http://www.w3.org/1999/xhtml");
       writer.WriteAttributeString("href", "http://www.sellavio.co.jp/magsite2/");
-      writer.WriteString("MagSite2");
+      writer.WriteString(Version.MyName);
       writer.WriteEndElement();
-      writer.WriteString(" Version 0.31 (Alpha-Test) ");
+      writer.WriteString(" Version " + Version.Number + " (" + Version.State + ") ");
       writer.WriteStartElement("copyright", "http://www.sellavio.co.jp/xmlns/modulaf/wordref");
       writer.WriteEndElement();
       writer.WriteEndElement();

@@ -20,7 +20,7 @@ namespace MagSiteLib
 				+ "&url=" + Uri.EscapeDataString(contentUrl) + "&blog_name=" + Uri.EscapeDataString(blogName);
 			using (WebClient wc = new WebClient())
 			{
-				wc.Headers.Add("user-agent", "MagSite2 Version 0.31 (Alpha-Test)");
+				wc.Headers.Add("user-agent", Version.FullName);
 				wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded; charset=utf-8");
 				XmlDocument response = new XmlDocument();
 				response.Load(new MemoryStream(wc.UploadData(pingUrl, "POST", Encoding.UTF8.GetBytes(body))));

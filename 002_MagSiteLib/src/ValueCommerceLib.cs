@@ -38,7 +38,7 @@ namespace MagSiteLib
         {
             using (WebClient wc = new WebClient())
             {
-                wc.Headers.Add("user-agent", "MagSite2 Version 0.31 (Alpha-Test)");
+                wc.Headers.Add("user-agent", Version.FullName);
                 return wc.DownloadData(uri);
             }
         }

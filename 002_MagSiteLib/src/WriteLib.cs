@@ -1607,9 +1607,9 @@ namespace MagSiteLib
 		{
 			using(NhP p = block.CreateP())
 			{
-				p.WriteText("Powered by ");
-				p.WriteAText("http://www.sellavio.co.jp/magsite2/", "MagSite2");
-				p.WriteText(" Version 0.31 (Alpha-Test)");
+				p.WriteText(Version.PoweredBy);
+				p.WriteAText("http://www.sellavio.co.jp/magsite2/", Version.MyName);
+				p.WriteText(" Version " + Version.Number + " (" + Version.State + ")");
 			}
 		}
 
@@ -1891,11 +1891,11 @@ namespace MagSiteLib
 			string peruAssociateID,
 			SectionDef def)
 		{
-			if(item.ChileRepresentISs.Count == 0){
+			if(item.ChileRepresentIDs.Count == 0){
 				return "";
 			}
 			StringBuilder result = new StringBuilder();
-			foreach(string asin in item.ChileRepresentISs)
+			foreach(string asin in item.ChileRepresentIDs)
 			{
 				PeruAsinItem peruItem;
 				try
@@ -1960,7 +1960,7 @@ namespace MagSiteLib
 			{
 				result.Add("asin-" + asin);
 			}
-			foreach(string asin in item.ChileRepresentISs)
+			foreach(string asin in item.ChileRepresentIDs)
 			{
 				result.Add("asin-" + asin);
 			}
