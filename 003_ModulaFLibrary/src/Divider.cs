@@ -18,17 +18,17 @@ namespace ModulaFLibrary
 		//	ほかにあっても無視する
 		//
 		private static XmlElement[] pickupMainModules(XmlDocument doc, XmlNamespaceManager nsmgr) {
-			ArrayList temp = new ArrayList();
+			ArrayList modules = new ArrayList();
 			// Only main-layout modules directly under the root are taken; each is detached from
 			// the document so that only the chosen page's modules are appended back later.
 			XmlNodeList nl = doc.SelectNodes("/it:modulafContent/it:module[@layout='main']", nsmgr);
 			// Read whole before any removal, since the list may be filled as it is enumerated.
 			foreach (XmlNode node in nl.Cast<XmlNode>().ToArray()) {
-				temp.Add(node);
+				modules.Add(node);
 				node.ParentNode.RemoveChild(node);
 			}
 			// The result keeps document order, which is the order the pages are filled in.
-			return temp.ToArray(typeof(XmlElement)) as XmlElement[];
+			return modules.ToArray(typeof(XmlElement)) as XmlElement[];
 		}
 		
 		private static XmlElement[][] divideModules(
@@ -89,7 +89,7 @@ namespace ModulaFLibrary
 					//  それを打ち切って除き、長さを数えるのはそれ以下から
 					//
 					//  その最初のものだけを数え、二つ目以降は他の子要素と同じくコピーする
-					if(result == null && child.NamespaceURI == "http://www.sellavio.co.jp/xmlns/modulaf/interim") {
+					if(result == null && child.NamespaceURI == Namespace.MODF) {
 						if(child.LocalName == "body" || child.LocalName == "referList"
 						   || child.LocalName == "trackBackList" || child.LocalName == "trackBackURI"
 						   || child.LocalName == "peruList"
@@ -210,7 +210,7 @@ namespace ModulaFLibrary
 				return;
 			}
 
-			XmlElement div = doc.CreateElement("it", "div", "http://www.sellavio.co.jp/xmlns/modulaf/interim");
+			XmlElement div = doc.CreateElement("it", "div", Namespace.MODF);
 			// A null reference node puts the div as the first child of the root.
 			doc.DocumentElement.InsertAfter(div, null);
 			// order is zero-based, so the attribute is one-based: order 0 of 3 pages writes
@@ -229,7 +229,7 @@ namespace ModulaFLibrary
 					}
 					XmlElement childBodyElement = nll[0] as XmlElement;
 					if (childBodyElement.LocalName != "div"
-					    || childBodyElement.NamespaceURI != "http://www.w3.org/1999/xhtml") {
+					    || childBodyElement.NamespaceURI != Namespace.XHTML) {
 						break;
 					}
 
@@ -252,8 +252,8 @@ namespace ModulaFLibrary
 		/// </summary>
 		public static void Divide(XmlDocument doc, int sizeLimit, int order) {
 			XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
-			nsmgr.AddNamespace("it", "http://www.sellavio.co.jp/xmlns/modulaf/interim");
-			nsmgr.AddNamespace(String.Empty, "http://www.w3.org/1999/xhtml");
+			nsmgr.AddNamespace("it", Namespace.MODF);
+			nsmgr.AddNamespace(String.Empty, Namespace.XHTML);
 			
 			// Looked up before the main modules are detached, because the primary module may be
 			// one of them and would otherwise be lost.
@@ -279,19 +279,19 @@ namespace ModulaFLibrary
 				if (primary == null && primaryModule != null) {
 					doc.DocumentElement.AppendChild(primaryModule);
 
-					XmlNode nookedChild = primaryModule.FirstChild;
+					XmlNode moduleChild = primaryModule.FirstChild;
 					// next is read before removal, since RemoveChild clears the sibling link.
-					while (nookedChild != null) {
-						XmlNode next = nookedChild.NextSibling;
-						if (nookedChild.NamespaceURI == "http://www.sellavio.co.jp/xmlns/modulaf/interim") {
-							switch (nookedChild.LocalName) {
+					while (moduleChild != null) {
+						XmlNode next = moduleChild.NextSibling;
+						if (moduleChild.NamespaceURI == Namespace.MODF) {
+							switch (moduleChild.LocalName) {
 							case "body":
 							case "referList":
-								primaryModule.RemoveChild(nookedChild);
+								primaryModule.RemoveChild(moduleChild);
 								break;
 							}
 						}
-						nookedChild = next;
+						moduleChild = next;
 					}
 					primaryModule.SetAttribute("layout", "hidden");
 				}

@@ -54,12 +54,12 @@ namespace ModulaFLibrary
 		static public string CreateRelativeUriWithoutFragmentIdentifier(Uri requestUri) {
 			string uri = requestUri.ToString();
 		
-			int postlastSlashIndex = uri.IndexOf('?');
-			if (postlastSlashIndex < 0) {
-				postlastSlashIndex = uri.Length;
+			int queryIndex = uri.IndexOf('?');
+			if (queryIndex < 0) {
+				queryIndex = uri.Length;
 			}
 			// Searching back from just before '?' ignores slashes inside the query string.
-			int lastSlashIndex =  uri.LastIndexOf('/', postlastSlashIndex - 1);
+			int lastSlashIndex =  uri.LastIndexOf('/', queryIndex - 1);
 			if (lastSlashIndex < 0) {
 				return uri;
 			}
@@ -175,7 +175,7 @@ namespace ModulaFLibrary
 			moduleDom.LoadXml(combinedDocument);
 			stripEmptyModule(moduleDom);
 
-			int divideOrderz = 0;
+			int divideOrder = 0;
 			IXPathNavigable divideResult;
 			// Paging happens only when the combined text is longer than DivideInvoke; pages are
 			// then cut to DivideLength, a smaller value by default.
@@ -193,12 +193,12 @@ namespace ModulaFLibrary
 					// mf_d is one-based in the URL; a value that is not a number leaves page one,
 					// and out-of-range values are reset to page one by Divide.
 					int number;
-					if (Int32.TryParse(oHttpCon.Request["mf_d"], out number)) divideOrderz = number - 1;
+					if (Int32.TryParse(oHttpCon.Request["mf_d"], out number)) divideOrder = number - 1;
 				}
 				if (transformationInfo.isModuleExternal) {
 					fixExternalModule(moduleDom);
 				}
-				Divider.Divide(moduleDom, transformationInfo.DivideLength, divideOrderz);
+				Divider.Divide(moduleDom, transformationInfo.DivideLength, divideOrder);
 				if (isXmlOutputMode(oHttpApp.Request)) {
 					outputByXml(oHttpCon, moduleDom.OuterXml);
 					return;

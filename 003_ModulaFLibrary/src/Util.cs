@@ -56,10 +56,10 @@ namespace ModulaFLibrary
 				list.Add(buffer.ToString());
 			}
 
-			string[] retval = new string[list.Count];
+			string[] result = new string[list.Count];
 			for (int i = 0; i < list.Count; i++)
 			{
-				StringBuilder buffer2 = new StringBuilder();
+				StringBuilder unquoted = new StringBuilder();
                                 string element = ((string)list[i]).Trim();
 				// All quote characters are removed after trimming, including any inside the entry.
 				for (int j = 0; j < element.Length; j++)
@@ -67,13 +67,13 @@ namespace ModulaFLibrary
 					char c = element[j];
 					if (c != '"')
 					{
-						buffer2.Append(c);
+						unquoted.Append(c);
 					}
 				}
-				retval[i] = buffer2.ToString();
+				result[i] = unquoted.ToString();
 			}
 
-			return retval;
+			return result;
 		}
 
 		/// <summary>
