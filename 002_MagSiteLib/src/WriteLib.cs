@@ -1213,12 +1213,12 @@ namespace MagSiteLib
 						outTable.WriteClassAttr("intable");
 						using(NhTr outTr = outTable.CreateTr())
 						{
-						foreach (XmlNode nmpattest in 
+						foreach (XmlNode imageUrl in 
 							peruItem.PeruDocument.SelectNodes(
 							"//p:Item/p:SmallImage/p:URL"
 							, nsmgr))
 						{
-							if(nmpattest.InnerText.Length != 0)
+							if(imageUrl.InnerText.Length != 0)
 							{
 								using(NhTdInline td2 = outTr.CreateTdInline())
 								{
@@ -1228,7 +1228,7 @@ namespace MagSiteLib
 										img.WriteClassAttr(
 											"attachedPicture");
 										img.WriteAttribute("src",
-											nmpattest.InnerText);
+											imageUrl.InnerText);
 										img.WriteAttribute("alt", subject);
 									}
 								}
@@ -1244,7 +1244,7 @@ namespace MagSiteLib
 									// Each accepted path is searched for anywhere in the document,
 									// so matches from every Item in the response are listed,
 									// labelled with the XPath itself.
-									foreach (XmlNode nmp in 
+									foreach (XmlNode match in 
 										peruItem.PeruDocument.SelectNodes(
 										"//" + n, nsmgr))
 									{
@@ -1258,7 +1258,7 @@ namespace MagSiteLib
 											using(NhTdInline pTd =
 												pTr.CreateTdInline())
 											{
-												pTd.WriteText( nmp.InnerText );
+												pTd.WriteText( match.InnerText );
 											}
 										}
 									}
